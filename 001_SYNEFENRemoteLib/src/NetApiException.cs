@@ -1,6 +1,6 @@
 using System;
 
-namespace SYNEFEN.Remote.Lib
+namespace SYNEFEN.Remote.Lib.Windows
 {
     public sealed class NetApiException : Exception
     {

@@ -10,7 +10,7 @@ namespace SYNEFEN.Remote.Lib.Windows;
 /// </summary>
 public static class VncPasswordEncoder
 {
-    private static readonly byte[] FixedKey = { 0, 0, 0, 0, 0, 0, 0, 0 }; // placeholder
+    private static readonly byte[] FixedKey = { 23, 82, 107, 6, 35, 78, 88, 7 };
 
     public static string Encrypt(string password)
     {
