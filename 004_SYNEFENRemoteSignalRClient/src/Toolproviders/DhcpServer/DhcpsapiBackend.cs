@@ -533,7 +533,7 @@ internal sealed partial class DhcpsapiBackend : IDhcpBackend, IDisposable
         // The block is zero-filled first, so the unused bytes of the union are zero whichever
         // scope type is written.
         for (int i = 0; i < size; i++) Marshal.WriteByte(info, i, 0);
-        Marshal.WriteInt32(info, 0, subnet is null ? (int)DhcpsapiInterop.ScopeType.Global : (int)DhcpsapiInterop.ScopeType.SubnetOption);
+        Marshal.WriteInt32(info, 0, subnet is null ? (int)DhcpsapiInterop.DhcpOptionScopeType.GlobalOptions : (int)DhcpsapiInterop.DhcpOptionScopeType.SubnetOptions);
         if (subnet is not null)
             Marshal.WriteInt32(info, DhcpsapiInterop.ElementUnionOffset, (int)subnet.Value);
         return info;

@@ -12,12 +12,12 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.DhcpServer
 
         DhcpServerInfo GetServerInfo();
         List<DhcpScope> ListScopes();
-        DhcpScope GetScope(string scopeId);
+        DhcpScope? GetScope(string scopeId);
         List<DhcpLease> ListLeases(string scopeId);
         List<DhcpReservation> ListReservations(string scopeId);
         List<DhcpOption> ListOptions(string scopeId);
 
-        DhcpReservation CreateReservation(string scopeId, string ipAddress, string clientId, string name, string description);
+        DhcpReservation? CreateReservation(string scopeId, string ipAddress, string clientId, string name, string description);
         bool DeleteReservation(string scopeId, string ipAddress);
         bool DeleteLease(string scopeId, string ipAddress);
     }

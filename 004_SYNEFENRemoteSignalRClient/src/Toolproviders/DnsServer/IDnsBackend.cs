@@ -11,23 +11,23 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.DnsServer
 
         DnsServerInfo GetServerInfo();
         List<DnsZone> ListZones();
-        DnsZone GetZone(string zoneName);
+        DnsZone? GetZone(string zoneName);
         List<DnsRecord> ListRecords(string zoneName);
         List<DnsRecord> ListPointers();
 
-        DnsRecord FindRecord(string zone, string ownerName, string type, string data);
+        DnsRecord? FindRecord(string zone, string ownerName, string type, string data);
         List<DnsRecord> FindByOwner(string zone, string ownerName);
 
         /// <summary>
         /// A null ttl leaves the lifetime to the backend, while ReplaceRecord always takes an
         /// explicit one.
         /// </summary>
-        DnsRecord CreateRecord(string zone, string ownerName, string type, System.Nullable<uint> ttl, string data);
+        DnsRecord? CreateRecord(string zone, string ownerName, string type, System.Nullable<uint> ttl, string data);
         /// <summary>
         /// Takes a record already looked up, so call FindRecord or FindByOwner first rather than
         /// building one by hand.
         /// </summary>
-        DnsRecord ReplaceRecord(DnsRecord existing, uint ttl, string data);
+        DnsRecord? ReplaceRecord(DnsRecord existing, uint ttl, string data);
         bool DeleteRecord(DnsRecord existing);
     }
 }
