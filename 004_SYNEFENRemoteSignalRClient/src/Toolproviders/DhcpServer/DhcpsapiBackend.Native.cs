@@ -155,7 +155,7 @@ internal sealed partial class DhcpsapiBackend
     /// An option's elements as text joined by ", ": numbers in decimal, addresses dotted,
     /// binary data as dashed hex.
     /// </summary>
-    private static string FormatOption(DhcpsapiInterop.DHCP_OPTION_DATA data)
+    internal static string FormatOption(DhcpsapiInterop.DHCP_OPTION_DATA data)
     {
         var parts = new List<string>();
         for (int i = 0; i < (long)data.NumElements && data.Elements != nint.Zero; i++)
