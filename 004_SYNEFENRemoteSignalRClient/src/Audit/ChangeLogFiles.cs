@@ -25,3 +25,11 @@ internal readonly struct ChangeLogTarget(string name, string month, int part, bo
 	/// True where the file is a new one.
 	public bool IsNew { get; } = isNew;
 }
+
+/// A file a line names, such as one a prune removed, with its size.
+internal sealed class ChangeLogFile(string name, long size)
+{
+	public string Name { get; } = name;
+
+	public long Size { get; } = size;
+}
