@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
@@ -38,7 +39,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         {
             if (string.IsNullOrEmpty(dn)) return string.Empty;
             var i = FirstUnescapedComma(dn);
-            return (i < 0 ? dn : dn.Substring(0, i)).Trim();
+            return Trim(i < 0 ? dn : dn.Substring(0, i));
         }
 
         /// <summary>The attribute type of the first RDN ("CN", "OU", "DC"…), or "" when there is none.</summary>
@@ -54,7 +55,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         {
             var rdn = FirstRdnPair(dn);
             var eq = rdn.IndexOf('=');
-            return eq < 0 ? rdn : rdn.Substring(eq + 1).Trim();
+            return eq < 0 ? rdn : Trim(rdn.Substring(eq + 1));
         }
 
         /// <summary>The value of the first RDN with its escapes undone.</summary>
@@ -63,7 +64,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         private static string Unescape(string value)
         {
             if (value.IndexOf('\\') < 0) return value;
-            var bytes = new System.Collections.Generic.List<byte>();
+            var bytes = new List<byte>();
             var sb = new StringBuilder(value.Length);
             void FlushBytes()
             {
@@ -91,6 +92,15 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             }
             FlushBytes();
             return sb.ToString();
+        }
+
+        /// <summary>Trims spaces around a DN part, keeping an escaped trailing space ("a\ ").</summary>
+        private static string Trim(string s)
+        {
+            s = s.TrimStart();
+            var end = s.Length;
+            while (end > 0 && char.IsWhiteSpace(s[end - 1]) && !(end >= 2 && s[end - 2] == '\\')) end--;
+            return s.Substring(0, end);
         }
 
         private static bool IsHex(char c) => Uri.IsHexDigit(c);

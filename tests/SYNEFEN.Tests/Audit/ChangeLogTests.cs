@@ -131,6 +131,26 @@ public class ChangeLogTests
     }
 
     [Fact]
+    public void AWriteThatNeverBeganLeavesOnlyItsResult()
+    {
+        var writer = NewWriter(out var folder);
+        var plan = new ToolAuditPlan("local-users", "local-user-unlock", ToolAuditMode.Deferred, false);
+        List<AgentToolResultChunk> Run(Action tool) => ToolAuditFlow.Run(plan, P("username", "bob"), Pre("s1"), writer.Append, null,
+            () => { tool(); return Ok("done"); }, null, ToolChangeDescriber.Instance, plan.Action);
+
+        Run(() => ToolAuditScope.NoOp("was not locked out"));
+        Run(() => ToolAuditScope.Refuse("not-found"));
+        Run(() => { ToolAuditScope.Begin(); ToolAuditScope.FailedWin32(5); });
+
+        var lines = Lines(folder).Select(ChangeLogPolicy.Parse).ToList();
+        Assert.Equal(new[] { "result", "result", "begin", "result" }, lines.Select(e => e.Phase));
+        Assert.Equal(("ok", "was not locked out"), (lines[0].Result, lines[0].Note));
+        Assert.Equal(("refused", "not-found"), (lines[1].Result, lines[1].Code));
+        Assert.Equal(("failed", "5"), (lines[3].Result, lines[3].Win32));
+        Assert.False(ToolAuditScope.Active);
+    }
+
+    [Fact]
     public void ACheckThatThrowsCountsAsImpersonating()
     {
         var writer = NewWriter(out _, impersonating: () => throw new InvalidOperationException());
@@ -155,6 +175,7 @@ public class ChangeLogTests
     [InlineData(@"CN=Smith\, John,OU=Staff,DC=corp", "CN", "Smith, John", "OU=Staff,DC=corp")]
     [InlineData(@"CN=a\\,DC=corp", "CN", @"a\", "DC=corp")]
     [InlineData(@"CN=caf\C3\A9", "CN", "café", "")]
+    [InlineData(@" OU=a\ ,DC=corp", "OU", "a ", "DC=corp")]
     public void AdDnReadsTheFirstRdn(string dn, string type, string value, string parent)
     {
         Assert.Equal((type, value, parent), (AdDn.RdnType(dn), AdDn.RdnValue(dn), AdDn.ParentOf(dn)));
