@@ -44,7 +44,9 @@ public sealed class SignalRClient : IAsyncDisposable
     {
         this.sessionId = sessionId;
         this.serverUrl = serverUrl.TrimEnd('/');
-        Provider = OperatingSystem.IsWindows() ? new WindowsToolProvider(sessionId) : new UnixToolProvider(sessionId);
+        Provider = OperatingSystem.IsWindows()
+            ? throw new PlatformNotSupportedException("The Windows tools are not in this build yet.")
+            : new UnixToolProvider(sessionId);
         Provider.AccessLevel = accessLevel;
         Provider.StartupCleanup();
 
@@ -157,7 +159,7 @@ public sealed class SignalRClient : IAsyncDisposable
         try
         {
             McpTunnel started = null;
-            var server = new McpServer(sessionId, McpToolCatalog.For(this),
+            var server = new McpServer(sessionId, McpToolCatalog.For(Provider),
                 (name, args, ok, ms) => started?.SendCallLog(McpToolCatalog.CallLogEntry(name, args, ok, ms)));
             started = new McpTunnel(serverUrl, sessionId, token, server);
             lock (shareLock)

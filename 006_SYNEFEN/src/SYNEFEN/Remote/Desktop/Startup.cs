@@ -3,6 +3,9 @@ using System.CommandLine;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using SYNEFEN.Remote.SignalR.Client;
 using SYNEFEN.Remote.Lib.DataClasses;
 using SYNEFEN.Remote.Lib.Windows;
 using SYNEFEN.Remote.SignalR.Client.Toolproviders;
@@ -51,9 +54,36 @@ internal static class Program
         chat.SetAction(r => UiHost.StartChat(r.GetValue(chatSessionId)!));
         root.Subcommands.Add(chat);
 
+        var serverUrl = new Option<string>("--ServerUrl") { Description = "The server's address.", DefaultValueFactory = _ => Lib.ServerSettings.BaseUrl };
+        var agent = new Command("agent", "Runs the agent of a session until stopped.") { serverUrl };
+        agent.SetAction((r, ct) => RunAgentAsync(r.GetValue(sessionId), r.GetValue(serverUrl)!, ct));
+        root.Subcommands.Add(agent);
+
         root.Subcommands.Add(JsonListCommand("enum-monitors", "Writes the monitor layout as JSON.", MonitorEnumeratorList));
         root.Subcommands.Add(JsonListCommand("enum-monitor-details", "Writes the monitors' EDID details as JSON.", MonitorDetailsList));
         return root;
+    }
+
+    /// <summary>Connects the session's agent and serves it until Ctrl+C or the server ends the session.</summary>
+    private static async Task<int> RunAgentAsync(string? sessionId, string serverUrl, CancellationToken stop)
+    {
+        if (string.IsNullOrWhiteSpace(sessionId))
+        {
+            Console.Error.WriteLine("The agent needs --SessionId.");
+            return 1;
+        }
+        await using var client = new SignalRClient(sessionId, serverUrl);
+        try
+        {
+            await client.StartAsync(stop);
+        }
+        catch (Exception e) when (e is System.Net.Http.HttpRequestException || e is OperationCanceledException)
+        {
+            Console.Error.WriteLine($"The agent could not connect to {serverUrl}: {e.Message}");
+            return 1;
+        }
+        await Task.WhenAny(client.Ended, Task.Delay(Timeout.Infinite, stop)).ConfigureAwait(false);
+        return 0;
     }
 
     private static object MonitorEnumeratorList() => OperatingSystem.IsWindows() ? MonitorEnumerator.EnumerateLocal() : new List<Lib.AgentTools.MonitorInfo>();
