@@ -31,8 +31,8 @@ public class ChatMessageViewModel : ViewModelBase
     /// </summary>
     private static readonly HttpClient httpClient = new HttpClient();
     private static readonly SpacesService spacesService = new SpacesService(
-        new Uri("https://files.storage.example/"),
-        new Uri("https://functions.storage.example/api/v1/web/FUNCTION_NAMESPACE_ID/chat/upload"));
+        FileSharingEndpoints.PublicBase,
+        FileSharingEndpoints.UploadFunction);
 
     // Extensions that are safe to launch via Process.Start – anything else is selected in
     // Explorer instead, to avoid silently running downloaded executables, scripts or macros.
@@ -118,7 +118,7 @@ public class ChatMessageViewModel : ViewModelBase
             {
                 // Null while the message has no S3 key, such as before its upload finished;
                 // callers treat null as not yet available.
-                return "https://files.storage.example/".TrimEnd('/') + "/" + Message.S3Key;
+                return FileSharingEndpoints.PublicUrl(Message.S3Key);
             }
             return null;
         }

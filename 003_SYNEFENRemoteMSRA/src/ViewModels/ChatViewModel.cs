@@ -21,8 +21,8 @@ public class ChatViewModel : ViewModelBase
     private static readonly ILog log = LogManager.GetLogger("ChatViewModel");
     private readonly string sessionId;
     private readonly SpacesService spacesService = new(
-        new Uri("https://files.remote.example/"),
-        new Uri("https://functions.example/api/v1/web/upload"));
+        FileSharingEndpoints.PublicBase,
+        FileSharingEndpoints.UploadFunction);
 
     public ChatViewModel(string sessionId)
     {

@@ -86,6 +86,7 @@ public class MsraViewModel : ViewModelBase
 
         log.Debug("Adding event listeners to sessionUtility");
         sessionUtility.StatusChanged += OnConnectionStatusChanged;
+        sessionUtility.NewConnection += OnNewConnection;
         sessionUtility.Open();
         ShowConfirmPrompt();
 

@@ -34,12 +34,15 @@ public partial class MsraWindow : Window
 
   private PixelRect GetPrimaryScreenWorkingArea()
   {
-    return Screens.Primary.WorkingArea;
+    return PrimaryScreen().WorkingArea;
   }
+
+  // Falls back to the first screen when none is marked primary, as SharingIndicatorManager does.
+  private global::Avalonia.Platform.Screen PrimaryScreen() => Screens.Primary ?? Screens.All[0];
 
   private PixelSize CurrentWindowPixelSize()
   {
-    var scale = Screens.Primary.Scaling;
+    var scale = PrimaryScreen().Scaling;
     // Width or Height is NaN when unset; the laid-out client size is used instead.
     var width = double.IsNaN(Width) ? ClientSize.Width : Width;
     var height = double.IsNaN(Height) ? ClientSize.Height : Height;

@@ -1,5 +1,8 @@
 using System;
+using Avalonia;
 using SYNEFEN.Remote.Lib.DataClasses;
+using SYNEFEN.Remote.MSRA;
+using SYNEFEN.Remote.MSRA.Services;
 
 namespace SYNEFEN.Remote.Wpf;
 
@@ -11,9 +14,28 @@ public static class WpfAppHost
 {
     public static int RunQuickSupport() => NotYet("quick-support");
 
-    public static int RunConsentGui(AccessLevel accessLevel, bool quickSupport, bool useVnc) => NotYet("consent");
+    /// <summary>
+    /// Refuses in one line, with a non-zero exit, when the session's sharing service cannot run here.
+    /// </summary>
+    public static int RunConsentGui(AccessLevel accessLevel, bool quickSupport, bool useVnc)
+    {
+        IRemoteDesktopService service;
+        try
+        {
+            service = ConsentApp.CreateService(quickSupport, useVnc);
+        }
+        catch (NotSupportedException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 2;
+        }
+        return Run(() => new ConsentApp(service, accessLevel));
+    }
 
-    public static int RunChat(string chatSessionId) => NotYet("chat");
+    public static int RunChat(string chatSessionId) => Run(() => new ChatApp(chatSessionId));
+
+    private static int Run(Func<Application> app) =>
+        AppBuilder.Configure(app).UsePlatformDetect().StartWithClassicDesktopLifetime(Array.Empty<string>());
 
     private static int NotYet(string ui)
     {
