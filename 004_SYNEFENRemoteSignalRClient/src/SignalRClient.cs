@@ -64,7 +64,7 @@ public sealed class SignalRClient : IAsyncDisposable
             return Task.CompletedTask;
         };
 
-        connection.On<SetupData>("Setup", data => Provider.ClientSetup(connection, data));
+        connection.On<SetupData>("Setup", Setup);
         connection.On<string, string, Dictionary<string, string>>("RunTool", (requestId, toolId, parameters) =>
             Task.Run(() => RunToolAsync(requestId, toolId, parameters)));
         connection.On<string>("McpShareStart", token => Task.Run(() => StartShareAsync(token, ToolAuditCatalog.ActionShareStart)));
@@ -101,6 +101,19 @@ public sealed class SignalRClient : IAsyncDisposable
     {
         StateChanged?.Invoke(connection.State);
         return Task.CompletedTask;
+    }
+
+    private void Setup(SetupData data)
+    {
+        try
+        {
+            Provider.ClientSetup(connection, data);
+        }
+        catch (Exception e)
+        {
+            log.Error(sessionId + ": session setup failed", e);
+            ShowErrorMessageWebsupporter(e.Message);
+        }
     }
 
     /// <summary>A message for the supporter's console.</summary>

@@ -2,7 +2,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
 
-namespace RemoteServer;
+namespace SYNEFEN.Remote.Stubs;
 
 /// <summary>The hub an agent joins with its session id; its answers are kept for the HTTP side.</summary>
 public sealed class AgentHub(Sessions sessions) : Hub

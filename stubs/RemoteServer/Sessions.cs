@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 
-namespace RemoteServer;
+namespace SYNEFEN.Remote.Stubs;
 
 /// <summary>One session as the stand-in sees it: the agent's and the tunnel's connections, and what they sent.</summary>
 public sealed class SessionState

@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.SignalR;
 
-namespace RemoteServer;
+namespace SYNEFEN.Remote.Stubs;
 
 public static class Supporter
 {
@@ -28,7 +28,7 @@ public static class Supporter
         {
             var state = sessions.Get(id);
             if (state.AgentConnection == null) return Results.Problem("The session's agent is not connected.", statusCode: 503);
-            var parameters = request.ContentLength > 0
+            var parameters = request.HasJsonContentType()
                 ? await request.ReadFromJsonAsync<Dictionary<string, string>>() ?? new()
                 : new Dictionary<string, string>();
             string requestId = Guid.NewGuid().ToString("N");
@@ -45,6 +45,7 @@ public static class Supporter
         s.MapPost("/mcp-share/stop", async (string id, Sessions sessions, IHubContext<AgentHub> hub) =>
         {
             sessions.Get(id).McpToken = null;
+            sessions.Get(id).TunnelConnection = null;
             return await ToAgent(sessions, hub, id, "McpShareStop");
         });
 
@@ -111,7 +112,9 @@ public static class Supporter
     {
         var state = sessions.Get(id);
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        // A new token voids the tunnel registered under the old one until it registers again.
         state.McpToken = token;
+        state.TunnelConnection = null;
         var sent = await ToAgent(sessions, hub, id, method, token);
         return sent is IStatusCodeHttpResult { StatusCode: 503 } ? sent : Results.Json(new { token, url = "/mcp/" + id });
     }

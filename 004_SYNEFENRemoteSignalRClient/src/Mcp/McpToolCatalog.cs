@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using SYNEFEN.Remote.Lib.AgentTools;
 using SYNEFEN.Remote.SignalR.Client.Toolproviders;
@@ -117,5 +116,5 @@ internal static class McpToolCatalog
 
     /// <summary>One call-log line as it goes to the relay.</summary>
     internal static string CallLogEntry(string tool, string args, bool ok, long ms) =>
-        JsonSerializer.Serialize(new { ts = DateTime.UtcNow.ToString("o"), tool, args, ok, ms });
+        new JsonObject { ["ts"] = DateTime.UtcNow.ToString("o"), ["tool"] = tool, ["args"] = args, ["ok"] = ok, ["ms"] = ms }.ToJsonString();
 }
