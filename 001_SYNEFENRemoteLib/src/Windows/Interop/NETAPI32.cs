@@ -82,6 +82,62 @@ namespace SYNEFEN.Remote.Lib.Windows.Interop
             public string lgrmi3_domainandname;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct LOCALGROUP_USERS_INFO_0
+        {
+            public string lgrui0_name;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct SHARE_INFO_2
+        {
+            public string shi2_netname;
+            public uint shi2_type;
+            public string shi2_remark;
+            public uint shi2_permissions;
+            public int shi2_max_uses;
+            public uint shi2_current_uses;
+            public string shi2_path;
+            public string shi2_passwd;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct SESSION_INFO_502
+        {
+            public string sesi502_cname;
+            public string sesi502_username;
+            public uint sesi502_num_opens;
+            public uint sesi502_time;
+            public uint sesi502_idle_time;
+            public uint sesi502_user_flags;
+            public string sesi502_cltype_name;
+            public string sesi502_transport;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct FILE_INFO_3
+        {
+            public uint fi3_id;
+            public uint fi3_permissions;
+            public uint fi3_num_locks;
+            public string fi3_pathname;
+            public string fi3_username;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct DOMAIN_CONTROLLER_INFO
+        {
+            public string DomainControllerName;
+            public string DomainControllerAddress;
+            public uint DomainControllerAddressType;
+            public Guid DomainGuid;
+            public string DomainName;
+            public string DnsForestName;
+            public uint Flags;
+            public string DcSiteName;
+            public string ClientSiteName;
+        }
+
         [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
         public static extern int NetUserEnum(string servername, int level, int filter, out IntPtr bufptr, uint prefmaxlen,
             out int entriesread, out int totalentries, ref uint resume_handle);
@@ -129,5 +185,37 @@ namespace SYNEFEN.Remote.Lib.Windows.Interop
 
         [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
         public static extern int NetLocalGroupDelMembers(string servername, string groupname, int level, ref LOCALGROUP_MEMBERS_INFO_3 buf, int totalentries);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetUserGetLocalGroups(string servername, string username, int level, int flags, out IntPtr bufptr,
+            uint prefmaxlen, out int entriesread, out int totalentries);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int DsGetDcName(string ComputerName, string DomainName, IntPtr DomainGuid, string SiteName, uint Flags,
+            out IntPtr DomainControllerInfo);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetShareEnum(string servername, int level, out IntPtr bufptr, uint prefmaxlen,
+            out int entriesread, out int totalentries, ref uint resume_handle);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetShareAdd(string servername, int level, ref SHARE_INFO_2 buf, out uint parm_err);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetShareDel(string servername, string netname, int reserved);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetSessionEnum(string servername, string UncClientName, string username, int level, out IntPtr bufptr,
+            uint prefmaxlen, out int entriesread, out int totalentries, ref uint resume_handle);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetSessionDel(string servername, string UncClientName, string username);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetFileEnum(string servername, string basepath, string username, int level, out IntPtr bufptr,
+            uint prefmaxlen, out int entriesread, out int totalentries, IntPtr resume_handle);
+
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int NetFileClose(string servername, uint fileid);
     }
 }

@@ -43,6 +43,9 @@ namespace SYNEFEN.Remote.Lib.Windows.Interop
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern bool WTSLogoffSession(IntPtr hServer, uint sessionId, bool bWait);
 
+        [DllImport("wtsapi32.dll", SetLastError = true)]
+        public static extern bool WTSQueryUserToken(uint SessionId, out IntPtr phToken);
+
         [DllImport("wtsapi32.dll", EntryPoint = "WTSQuerySessionInformationA", SetLastError = true)]
         public static extern bool WTSQuerySessionInformation(IntPtr hServer, uint sessionId, WTS_INFO_CLASS wtsInfoClass,
             out IntPtr ppBuffer, out uint pBytesReturned);
