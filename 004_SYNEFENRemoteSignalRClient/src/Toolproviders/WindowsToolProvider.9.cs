@@ -11,7 +11,6 @@ using System.DirectoryServices.Protocols;
 using Microsoft.Win32;
 using SYNEFEN.Remote.Lib;
 using SYNEFEN.Remote.Lib.AgentTools;
-using SYNEFEN.Remote.Lib.Models;
 using SYNEFEN.Remote.SignalR.Client.Audit;
 using System.Xml.Serialization;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Microsoft.Win32.TaskScheduler;
-using PasswordGenerator;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -23,7 +22,6 @@ using SYNEFEN.Remote.Lib;
 using SYNEFEN.Remote.Lib.AgentTools;
 using SYNEFEN.Remote.SignalR.Client.Audit;
 using SYNEFEN.Remote.Lib.Windows;
-using SYNEFEN.Remote.Lib.Extensions;
 using SYNEFEN.Remote.SignalR.Client.Platform;
 using Microsoft.Win32;
 using System.Security.Principal;
