@@ -7,7 +7,7 @@ namespace SYNEFEN.Remote.Lib.DataClasses
     /// </summary>
     public enum AccessLevel
     {
-        [Description("Ask for permission")]
+        [Description("Ask first")]
         ask,
 
         [Description("View only")]

@@ -20,7 +20,7 @@ public partial class MainView : UserControl
         Unloaded += MainView_Unloaded;
     }
 
-    private void MainView_Unloaded(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void MainView_Unloaded(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Only MainViewModel can stop the connection; any other DataContext leaves it running.
         if (DataContext is MainViewModel viewModel)

@@ -12,7 +12,7 @@ namespace SYNEFEN.Remote.Wpf;
 /// </summary>
 public static class WpfAppHost
 {
-    public static int RunQuickSupport() => NotYet("quick-support");
+    public static int RunQuickSupport() => Run(() => new QuickSupport.App());
 
     /// <summary>
     /// Refuses in one line, with a non-zero exit, when the session's sharing service cannot run here.
@@ -36,10 +36,4 @@ public static class WpfAppHost
 
     private static int Run(Func<Application> app) =>
         AppBuilder.Configure(app).UsePlatformDetect().StartWithClassicDesktopLifetime(Array.Empty<string>());
-
-    private static int NotYet(string ui)
-    {
-        Console.Error.WriteLine($"The {ui} window cannot be started yet: its screens are not in this build.");
-        return 2;
-    }
 }
