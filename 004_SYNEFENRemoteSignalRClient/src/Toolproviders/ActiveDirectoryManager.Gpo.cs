@@ -27,6 +27,11 @@ public partial class ActiveDirectoryManager
         "distinguishedName",
     };
 
+    // GPO display names by {GUID}, when they were read, and how often the map was invalidated.
+    private Dictionary<string, string> _gpoNames;
+    private DateTime _gpoNamesReadUtc;
+    private int _gpoNamesGeneration;
+
     private static readonly Dictionary<string, string> UniversalSids = new(StringComparer.OrdinalIgnoreCase)
     {
         ["S-1-0-0"] = "NULL",
@@ -232,8 +237,8 @@ public partial class ActiveDirectoryManager
             Dn = e.DistinguishedName,
             UserVersion = (int)((versionNumber >> 16) & 0xFFFF),
             ComputerVersion = (int)(versionNumber & 0xFFFF),
-            ComputerEnabled = (flags & 0x2) == 0 ? (flags & 0x2) == 0 && (flags & 0x1) == 0 || (flags & 0x1) == 0 : (flags & 0x1) == 0,
-            UserEnabled = (flags & 0x2) == 0,
+            ComputerEnabled = (flags & 0x2) == 0,
+            UserEnabled = (flags & 0x1) == 0,
             WmiFilter = ShortWmiFilter(GetString(e, "gPCWQLFilter")),
             SysvolPath = GetString(e, "gPCFileSysPath"),
             Created = FormatGeneralizedTime(GetString(e, "whenCreated")),

@@ -279,6 +279,20 @@ public partial class ActiveDirectoryManager
 
     private void SendDelete(string dn) => _conn.SendRequest(new DeleteRequest(dn));
 
+    /// <summary>Whether any object sits directly below dn; one entry is enough to tell.</summary>
+    private bool HasChildren(string dn)
+    {
+        var req = new SearchRequest(dn, "(objectClass=*)", SearchScope.OneLevel, new[] { "1.1" }) { SizeLimit = 1 };
+        try
+        {
+            return ((SearchResponse)_conn.SendRequest(req)).Entries.Count > 0;
+        }
+        catch (DirectoryOperationException ex) when (ex.Response is SearchResponse limited && limited.ResultCode == ResultCode.SizeLimitExceeded)
+        {
+            return true;
+        }
+    }
+
     public string Move(string dn, string newParentDn)
     {
         InvalidateGpoNamesIfPolicy(dn);
