@@ -24,17 +24,17 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         /// </summary>
         public static IEnumerable<string> Candidates(string sessionId)
         {
-            // SessionChars is 20 − 15 = 5, so the first candidate is the prefix plus 5 id
+            // SessionChars is 20 − 16 = 4, so the first candidate is the prefix plus 4 id
             // characters, padded with '0' when the id has fewer.
             string own = Prefix + SessionPart(sessionId, SessionChars);
             yield return own;
             string stem = Stem(sessionId);
-            // The stem keeps 4 id characters and adds one digit, giving at most nine more names,
+            // The stem keeps 3 id characters and adds one digit, giving at most nine more names,
             // each 20 characters long.
             for (char digit = '1'; digit <= '9'; digit++)
             {
                 string candidate = stem + digit;
-                // An id whose 5th kept character is a digit could make a numbered name equal to
+                // An id whose 4th kept character is a digit could make a numbered name equal to
                 // the first one; that duplicate is skipped.
                 if (!string.Equals(candidate, own, StringComparison.OrdinalIgnoreCase))
                     yield return candidate;
