@@ -45,7 +45,7 @@ public sealed class SignalRClient : IAsyncDisposable
         this.sessionId = sessionId;
         this.serverUrl = serverUrl.TrimEnd('/');
         Provider = OperatingSystem.IsWindows()
-            ? throw new PlatformNotSupportedException("The Windows tools are not in this build yet.")
+            ? new WindowsToolProvider(sessionId)
             : new UnixToolProvider(sessionId);
         Provider.AccessLevel = accessLevel;
         Provider.StartupCleanup();

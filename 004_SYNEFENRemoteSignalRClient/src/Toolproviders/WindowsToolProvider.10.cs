@@ -219,7 +219,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                         {
                             return WsusErr(shape);
                         }
-                        List<WsusGroup> existing = wsus.ListGroups();
+                        List<string> existing = wsus.ListGroups();
                         string groupRefusal = WsusWritePolicy.RefuseGroup(group, existing);
                         if (groupRefusal != null)
                         {

@@ -365,7 +365,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 using (ServiceController ctl = new ServiceController ("DHCPServer")) {
                     return ctl.Status == ServiceControllerStatus.Running
                         ? DhcpDiagnosis.ServiceState.Running
-                        : DhcpDiagnosis.ServiceState.NotRunning;
+                        : DhcpDiagnosis.ServiceState.Stopped;
                 }
             } catch (InvalidOperationException) {
                 // ServiceController raises InvalidOperationException when no service of that name

@@ -664,8 +664,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             (ChangeLogSubject Subject, List<ChangeLogChange> Changes)? denied = null;
 
             GateWrite(plan.Tool, plan.Action,
-                subjectFor: () => ToolChangeDescriber.SubjectOf(plan.Tool, plan.Action, p),
-                plannedChanges: () => ToolChangeDescriber.ChangesOf(plan.Tool, plan.Action, p),
+                subject: () => ToolChangeDescriber.SubjectOf(plan.Tool, plan.Action, p),
+                requested: () => ToolChangeDescriber.ChangesOf(plan.Tool, plan.Action, p),
                 asUser: plan.AsUser);
 
             // The gate runs first and can throw, so no "begin" entry is built for a write that was
@@ -707,7 +707,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                         ToolChangeDescriber.Instance, toolId);
                 }
                 return ToolAuditFlow.Run(plan, p, pre, ChangeLog.Append, before: null,
-                    run: () => RegistryBody(p), afterRun: null, ToolChangeDescriber.Instance, toolId);
+                    run: () => WriteBody(toolId, p), afterRun: null, ToolChangeDescriber.Instance, toolId);
             }
         }
 

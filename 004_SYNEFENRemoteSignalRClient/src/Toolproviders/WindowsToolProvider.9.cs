@@ -27,7 +27,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
 
       if (plan.Action == "file-write")
         ToolAuditReads.Report(ToolAuditReads.Read(p.GetValueOrDefault("path"), 8L * 1024 * 1024,
-          10000, null, null), verified: true);
+          10000, null, null), after: true);
       else if (string.Equals(plan.Tool, "registry", StringComparison.Ordinal) && plan.Action == "setvalue")
       {
         var path = p.GetValueOrDefault("path") ?? string.Empty;

@@ -453,20 +453,14 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 // has none, it stays null.
                 p.TryGetValue("password", out var password);
                 return AdAuditFlow.RunSteps(action, p, begin, ad, ChangeLog.Append,
-                    () => AdCopyPolicy.PlanCopyUser(p), AdChangeDescriber.DescribeCopyUserBegin,
-                    (plan, record) => AdCopyPolicy.CopyUserSteps(plan, password, step =>
-                    {
-                        ad.CopyUserStep(step.Kind, step.Source, step.Target, step.Attribute, step.Value, step.Enable, step.Reset, step.Required);
-                        record(step);
-                    }), IsConnectionLost, AdCopyPolicy.DescribeCopyUserDone);
+                    () => ad.PrepareCopyUser(p), AdChangeDescriber.DescribeCopyUserBegin,
+                    (plan, onStep) => ad.ExecuteCopyUser(plan, password, onStep, IsConnectionLost),
+                    IsConnectionLost, steps => ChunkTable("active-directory", AdCopyPolicy.StepColumns.ToList(), AdCopyPolicy.Rows(steps)));
             }
             return AdAuditFlow.RunSteps(action, p, begin, ad, ChangeLog.Append,
-                () => AdCopyPolicy.PlanCopyGroup(p), AdChangeDescriber.DescribeCopyGroupBegin,
-                (plan, record) => AdCopyPolicy.CopyGroupSteps(plan, step =>
-                {
-                    ad.CopyGroupStep(step.Kind, step.Source, step.Target, step.Attribute, step.Value);
-                    record(step);
-                }), IsConnectionLost, AdCopyPolicy.DescribeCopyGroupDone);
+                () => ad.PrepareCopyGroup(p), AdChangeDescriber.DescribeCopyGroupBegin,
+                (plan, onStep) => ad.ExecuteCopyGroup(plan, onStep, IsConnectionLost),
+                IsConnectionLost, steps => ChunkTable("active-directory", AdCopyPolicy.StepColumns.ToList(), AdCopyPolicy.Rows(steps)));
         }
 
         // The result record for a write that failed, classified from the exception.

@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.Versioning;
+using SYNEFEN.Remote.SignalR.Client.Audit;
+
+namespace SYNEFEN.Remote.SignalR.Client.Platform
+{
+    /// <summary>Copies the change log's events to the Windows Application log.</summary>
+    [SupportedOSPlatform("windows")]
+    internal sealed class WindowsChangeLogEventSink : IChangeLogEventSink
+    {
+        internal const string Source = "SYNEFEN Remote";
+
+        public string Write(int eventId, ChangeLogEventLevel level, string message)
+        {
+            try
+            {
+                var type = level switch
+                {
+                    ChangeLogEventLevel.Error => EventLogEntryType.Error,
+                    ChangeLogEventLevel.Warning => EventLogEntryType.Warning,
+                    _ => EventLogEntryType.Information,
+                };
+                EventLog.WriteEntry(Source, message, type, eventId);
+                return null;
+            }
+            catch (Exception e)
+            {
+                return $"{e.GetType().Name}: {e.Message}";
+            }
+        }
+
+        public string Probe()
+        {
+            try
+            {
+                return EventLog.SourceExists(Source) ? null : $"the event source '{Source}' is not registered";
+            }
+            catch (Exception e)
+            {
+                return $"the Application log cannot be reached ({e.GetType().Name})";
+            }
+        }
+    }
+}
