@@ -702,8 +702,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     var state = new WrappedState();
                     return ToolAuditFlow.Run(plan, p, pre, ChangeLog.Append,
                         before: () => ReadBeforeWrite(plan, p, state),
-                        run: () => WrappedWrite(toolId, plan, p, state),
-                        afterRun: c => appliedRegistryChunks = c,
+                        run: () => AsUser(previewUser, () => WrappedWrite(toolId, plan, p, state)),
+                        afterRun: c => { appliedRegistryChunks = c; ReadAfterWrite(plan, p, c); },
                         ToolChangeDescriber.Instance, toolId);
                 }
                 return ToolAuditFlow.Run(plan, p, pre, ChangeLog.Append, before: null,
