@@ -18,16 +18,13 @@ namespace SYNEFEN.Remote.SignalR.Client.Platform
 
         /// <summary>The machine-wide folder: SYSTEM and the administrators only.</summary>
         internal static string Secure(string dir, Action<string> info) =>
-            Apply(dir, info, new SecurityIdentifier(LocalSystem), new SecurityIdentifier(Administrators));
+            Apply(dir, info, () => new SecurityIdentifier(LocalSystem), () => new SecurityIdentifier(Administrators));
 
         /// <summary>A user's own folder: that user and SYSTEM only.</summary>
-        internal static string SecureUserFolder(string dir)
-        {
-            using var identity = WindowsIdentity.GetCurrent();
-            return Apply(dir, null, identity.User, new SecurityIdentifier(LocalSystem));
-        }
+        internal static string SecureUserFolder(string dir) =>
+            Apply(dir, null, () => { using var me = WindowsIdentity.GetCurrent(); return me.User; }, () => new SecurityIdentifier(LocalSystem));
 
-        private static string Apply(string dir, Action<string> info, params SecurityIdentifier[] owners)
+        private static string Apply(string dir, Action<string> info, params Func<SecurityIdentifier>[] owners)
         {
             try
             {
@@ -37,13 +34,13 @@ namespace SYNEFEN.Remote.SignalR.Client.Platform
                 var security = new DirectorySecurity();
                 security.SetAccessRuleProtection(true, false);
                 foreach (var sid in owners)
-                    security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
+                    security.AddAccessRule(new FileSystemAccessRule(sid(), FileSystemRights.FullControl,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
                 folder.SetAccessControl(security);
                 info?.Invoke($"secured {dir}");
                 return null;
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is SystemException)
+            catch (SystemException e)
             {
                 return $"the change log folder {dir} could not be secured ({e.GetType().Name}: {e.Message})";
             }

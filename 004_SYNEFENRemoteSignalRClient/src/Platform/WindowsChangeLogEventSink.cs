@@ -34,7 +34,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Platform
         {
             try
             {
-                return EventLog.SourceExists(Source) ? null : $"the event source '{Source}' is not registered";
+                // Writing registers the source on first use; the probe does the same ahead of it.
+                if (!EventLog.SourceExists(Source)) EventLog.CreateEventSource(Source, "Application");
+                return null;
             }
             catch (Exception e)
             {

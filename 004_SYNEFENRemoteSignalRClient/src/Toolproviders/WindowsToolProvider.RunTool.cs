@@ -162,7 +162,6 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             DisposeDnsCredential("the session ended");
             DisposeDhcpCredential("the session ended");
             DisposeWsusCredential("the session ended");
-            CloseDirectoryConnections();
         }
 
         /// <summary>Ends in-session helpers an earlier agent left behind.</summary>
