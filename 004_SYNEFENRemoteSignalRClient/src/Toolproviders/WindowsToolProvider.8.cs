@@ -664,8 +664,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             (ChangeLogSubject Subject, List<ChangeLogChange> Changes)? denied = null;
 
             GateWrite(plan.Tool, plan.Action,
-                subjectFor: () => ToolChangeDescriber.SubjectOf(plan.Tool, plan.Action, p),
-                plannedChanges: () => ToolChangeDescriber.ChangesOf(plan.Tool, plan.Action, p),
+                subject: () => ToolChangeDescriber.SubjectOf(plan.Tool, plan.Action, p),
+                requested: () => ToolChangeDescriber.ChangesOf(plan.Tool, plan.Action, p),
                 asUser: plan.AsUser);
 
             // The gate runs first and can throw, so no "begin" entry is built for a write that was
@@ -702,12 +702,12 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     var state = new WrappedState();
                     return ToolAuditFlow.Run(plan, p, pre, ChangeLog.Append,
                         before: () => ReadBeforeWrite(plan, p, state),
-                        run: () => WrappedWrite(toolId, plan, p, state),
-                        afterRun: c => appliedRegistryChunks = c,
+                        run: () => AsUser(previewUser, () => WrappedWrite(toolId, plan, p, state)),
+                        afterRun: c => { appliedRegistryChunks = c; ReadAfterWrite(plan, p, c); },
                         ToolChangeDescriber.Instance, toolId);
                 }
                 return ToolAuditFlow.Run(plan, p, pre, ChangeLog.Append, before: null,
-                    run: () => RegistryBody(p), afterRun: null, ToolChangeDescriber.Instance, toolId);
+                    run: () => WriteBody(toolId, p), afterRun: null, ToolChangeDescriber.Instance, toolId);
             }
         }
 
