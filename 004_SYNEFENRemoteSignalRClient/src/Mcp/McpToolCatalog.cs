@@ -136,7 +136,8 @@ internal static class McpToolCatalog
     private static bool IsMutating(Entry entry)
     {
         if (ToolAuditCatalog.PlanFor(entry.ToolId, new Dictionary<string, string>()) != null) return true;
-        if (entry.ToolId == ToolAuditCatalog.ToolRegistry) return true;
+        // The registry and the directory mix reads and writes under one id.
+        if (entry.ToolId == ToolAuditCatalog.ToolRegistry || entry.ToolId == ToolAuditCatalog.ToolActiveDirectory) return true;
         return AgentToolIds.WriteActions.TryGetValue(entry.ToolId, out var writes)
                && (entry.Actions ?? Array.Empty<string>()).Any(writes.Contains);
     }
