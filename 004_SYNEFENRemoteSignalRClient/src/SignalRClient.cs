@@ -80,8 +80,6 @@ public sealed class SignalRClient : IAsyncDisposable
 
     public ToolProvider Provider { get; }
 
-    public HubConnectionState State => connection.State;
-
     /// <summary>Raised when the connection to the server changes state.</summary>
     public event Action<HubConnectionState> StateChanged;
 

@@ -23,7 +23,7 @@ public static class QuickSupport
             string code = RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000).ToString();
             byCode[code] = sessionId;
             string password = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
-            string link = $"{request.Scheme}://{request.Host}/join/{code}";
+            string link = $"{request.Scheme}://{request.Host}/api/quicksupport/{code}";
             return Results.Json(new { sessionId, invitationCode = code, password, invitationLink = link });
         });
         app.MapGet("/api/quicksupport/{code}", (string code) =>

@@ -32,6 +32,4 @@ public sealed class Sessions
     private readonly ConcurrentDictionary<string, SessionState> sessions = new(StringComparer.OrdinalIgnoreCase);
 
     public SessionState Get(string sessionId) => sessions.GetOrAdd(sessionId, _ => new SessionState());
-
-    public bool TryGet(string sessionId, out SessionState state) => sessions.TryGetValue(sessionId, out state!);
 }

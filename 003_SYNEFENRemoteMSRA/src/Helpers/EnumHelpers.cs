@@ -1,12 +1,16 @@
+extern alias AvaloniaLib;
 using System;
+using System.Globalization;
+using AvaloniaLib::SYNEFEN.Remote.Avalonia.Lib.ValueConverters;
 
 namespace SYNEFEN.Remote.MSRA.Helpers;
 
 /// <summary>
-/// The MSRA screens' name for Lib's description lookup, which 005's EnumDescriptionConverter
-/// uses too.
+/// The MSRA screens' description lookup: it answers through 005's EnumDescriptionConverter.
 /// </summary>
 public static class EnumHelpers
 {
-    public static string GetEnumDescription(Enum value) => Lib.Ui.EnumHelpers.GetEnumDescription(value);
+    private static readonly EnumDescriptionConverter converter = new();
+
+    public static string GetEnumDescription(Enum value) => (string)converter.Convert(value, typeof(string), null, CultureInfo.InvariantCulture);
 }

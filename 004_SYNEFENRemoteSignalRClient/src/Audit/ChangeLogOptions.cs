@@ -47,8 +47,6 @@ internal sealed class ChangeLogOptions
 
     internal static bool DefaultThreadIsImpersonating()
     {
-        // Without Windows identities no thread holds an impersonation token.
-        if (!OperatingSystem.IsWindows()) return false;
         // With true, GetCurrent returns null when the thread holds no impersonation token, so a
         // non-null identity means impersonating.
         using var id = WindowsIdentity.GetCurrent(true);

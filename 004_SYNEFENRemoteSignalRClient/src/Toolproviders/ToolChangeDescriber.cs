@@ -41,7 +41,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     break;
                 case "renamekey":
                 case "renamevalue":
-                    changes.Add(new ChangeLogChange("name", First(p, "name") ?? LeafOf(First(p, "path")), First(p, "newName")));
+                    changes.Add(new ChangeLogChange("name", First(p, "name") ?? LeafName(First(p, "path")), First(p, "newName")));
                     break;
                 case "local-user-set-password":
                     changes.Add(ChangeLogChange.SecretOf("password"));
@@ -60,13 +60,6 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             ToolAuditCatalog.ToolDns => "dns-record",
             _ => tool,
         };
-
-        private static string LeafOf(string path)
-        {
-            if (string.IsNullOrEmpty(path)) return null;
-            var trimmed = path.TrimEnd('\\');
-            return trimmed.Substring(trimmed.LastIndexOf('\\') + 1);
-        }
 
         private static string First(IReadOnlyDictionary<string, string> p, params string[] keys)
         {

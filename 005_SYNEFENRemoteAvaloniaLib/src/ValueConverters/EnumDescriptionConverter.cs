@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Globalization;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using SYNEFEN.Remote.Lib.Ui;
 
 namespace SYNEFEN.Remote.Avalonia.Lib.ValueConverters;
 public class EnumDescriptionConverter : IValueConverter
@@ -15,8 +14,18 @@ public class EnumDescriptionConverter : IValueConverter
             return string.Empty;
         }
 
-        // The description lookup is Lib's, shared with the MSRA view model.
-        return value is Enum e ? EnumHelpers.GetEnumDescription(e) : value.ToString() ?? string.Empty;
+        Type type = value.GetType();
+        // GetField returns null when the value is not a named member, such as a combined flags
+        // value or an undefined number, so the next line uses ?. and falls back to ToString.
+        System.Reflection.FieldInfo field = type.GetField(value.ToString());
+        DescriptionAttribute[] attributes = field?.GetCustomAttributes(typeof(DescriptionAttribute), false) as DescriptionAttribute[];
+        if ((attributes != null) && (attributes.Length > 0))
+        {
+            return attributes[0].Description;
+        } else
+        {
+            return value.ToString() ?? string.Empty;
+        }
     }
 
     /// <summary>

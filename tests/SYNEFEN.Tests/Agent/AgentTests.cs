@@ -48,7 +48,7 @@ public class AgentTests(RemoteServerFixture server)
     {
         string dir = Directory.CreateTempSubdirectory("synefen-agent").FullName;
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardError = true, RedirectStandardOutput = true };
-        foreach (var arg in new[] { typeof(SYNEFEN.Remote.Desktop.Program).Assembly.Location, "agent", "--SessionId", "prog-1", "--ServerUrl", server.BaseUrl, "--LogLocation", dir })
+        foreach (var arg in new[] { typeof(SYNEFEN.Remote.Desktop.Program).Assembly.Location, "agent", "--SessionId", "prog-1", "--LogLocation", dir })
             start.ArgumentList.Add(arg);
         using var agent = Process.Start(start)!;
 

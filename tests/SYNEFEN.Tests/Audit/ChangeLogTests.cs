@@ -15,7 +15,8 @@ public class ChangeLogTests
     {
         folder = Path.Combine(Directory.CreateTempSubdirectory("synefen-audit").FullName, "audit");
         var o = new ChangeLogOptions { Folder = folder, MutexName = "Global\\synefen-test-" + Guid.NewGuid().ToString("N") };
-        if (impersonating != null) o.ThreadIsImpersonating = impersonating;
+        // The default check reads the Windows identity; off Windows the test says who is impersonating.
+        o.ThreadIsImpersonating = impersonating ?? (() => false);
         return new ChangeLogWriter(o);
     }
 

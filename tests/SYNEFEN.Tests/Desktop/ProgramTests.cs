@@ -52,10 +52,15 @@ public class ProgramTests
     }
 
     [Fact]
-    public void UnknownCommandFailsAfterLogging()
+    public void UnknownCommandFailsAfterLoggingWithTheChatSessionIdMasked()
     {
         string dir = Directory.CreateTempSubdirectory("synefen-prog").FullName;
-        var (code, _) = RunProgram(dir, "no-such-command", "--LogLocation", dir);
+        var (code, err) = RunProgram(dir, "no-such-command", "--ChatSessionId", "chat-secret-77", "--LogLocation", dir, "--LogFileName", "run");
+
         Assert.NotEqual(0, code);
+        Assert.Contains("no-such-command", err);
+        string log = File.ReadAllText(Path.Combine(dir, "run.log"));
+        Assert.Contains("Command Line:", log);
+        Assert.DoesNotContain("chat-secret-77", log);
     }
 }

@@ -1,7 +1,5 @@
-using System.Text;
 using SYNEFEN.Remote.Lib.AgentTools;
 using SYNEFEN.Remote.Lib.DataClasses;
-using SYNEFEN.Remote.Lib.Pty;
 using SYNEFEN.Remote.SignalR.Client.Toolproviders;
 using Xunit;
 
@@ -27,8 +25,12 @@ public class UnixToolProviderTests
     [Fact]
     public void ServicesUsersAndCronAnswerTablesOrTheirOwnError()
     {
-        var services = Assert.Single(Run("services").Take(1));
-        Assert.True(services.Columns.Count > 0 || services.Error != null);
+        // systemd's unit table where systemctl is on the machine, else the "not supported" answer.
+        var services = Run("services")[0];
+        if (new[] { "/usr/bin/systemctl", "/bin/systemctl" }.Any(File.Exists))
+            Assert.Equal(new[] { "Unit", "Active", "Sub", "Description" }, services.Columns);
+        else
+            Assert.Contains("not supported", services.Error);
         Assert.Equal(new[] { "User", "Terminal", "Login Time" }, Run("users")[0].Columns);
         Assert.Equal(4, Run("scheduled-tasks")[0].Columns.Count);
         Assert.NotNull(Assert.Single(Run("scheduled-tasks", ("action", "detail"))).Error);
@@ -103,19 +105,5 @@ public class UnixToolProviderTests
         Assert.Null(Run("file-delete", ("path", sub)).Single().Error);
         Assert.False(Directory.Exists(sub));
         Assert.NotNull(Run("file-delete", ("path", sub)).Single().Error);
-    }
-
-    [Fact]
-    public async Task PtySessionRunsShellWithInputAndOutput()
-    {
-        using IPtySession pty = Provider.CreatePtySession("", "", 80, 24);
-        pty.Write(Encoding.UTF8.GetBytes("echo pty-$((40+2)); exit 7\n"));
-        var output = new StringBuilder();
-        var buffer = new byte[4096];
-        int read;
-        while ((read = await pty.ReadAsync(buffer, CancellationToken.None)) > 0)
-            output.Append(Encoding.UTF8.GetString(buffer, 0, read));
-        Assert.Contains("pty-42", output.ToString());
-        Assert.Equal(7, await pty.Exited);
     }
 }

@@ -146,8 +146,8 @@ public class WindowsProviderTests
         var refused = Assert.Throws<UnauthorizedAccessException>(() => provider.RunTool(toolId, p));
         ToolAuditFlow.ReadMark(refused, out bool recorded, out string unavailable);
         Assert.True(recorded);
-        // This machine cannot hold the trusted change-log lock, so the refusal says its line was not written.
-        Assert.Contains("SYSTEM or an administrator", unavailable);
+        // Off Windows the log's impersonation check fails and, failing closed, the refusal says its line was not written.
+        Assert.Contains(ChangeLogOptions.ImpersonatingReason, unavailable);
     }
 
     [Fact]

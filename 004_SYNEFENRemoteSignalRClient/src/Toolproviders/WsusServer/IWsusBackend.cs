@@ -14,10 +14,6 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.WsusServer
         /// CountUpdates takes the same filter as ListUpdates, so a count can be shown before the
         /// full list is fetched.
         /// </summary>
-        /// <remarks>
-        /// Counts with the same filter ListUpdates uses, so a count can be checked against
-        /// WsusQueryPolicy.MaxRows before fetching.
-        /// </remarks>
         int CountUpdates(WsusFilter filter);
         /// <summary>
         /// Returns every match without a cap; callers are expected to check CountUpdates first.
@@ -35,11 +31,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.WsusServer
         /// </summary>
         WsusUpdate? GetUpdate(string updateId);
         /// <summary>
-        /// Whether the update already has an approval for the group.
-        /// </summary>
-        /// <remarks>
         /// Approval state is per computer group, while Decline applies to the update as a whole.
-        /// </remarks>
+        /// </summary>
         bool IsApprovedFor(string updateId, string group);
         /// <summary>Approve the update for installation to the whole group.</summary>
         void Approve(string updateId, string group);

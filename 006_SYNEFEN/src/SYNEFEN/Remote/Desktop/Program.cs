@@ -63,6 +63,17 @@ class LogUtility
                 break;
             }
         }
+        // The chat window's --ChatSessionId names a session too, and is masked the same way.
+        for (int i = 0; i < commandLineArgs.Length; i++)
+        {
+            var arg = commandLineArgs[i];
+            int eq = arg.IndexOf('=');
+            if (arg.StartsWith("--ChatSessionId", StringComparison.OrdinalIgnoreCase))
+            {
+                Lib.LogRedaction.RegisterSessionId(eq >= 0 ? arg.Substring(eq + 1) : (i + 1 < commandLineArgs.Length ? commandLineArgs[i + 1] : null));
+                break;
+            }
+        }
 
         // Must come after the redactor registration above, because the raw command line contains
         // the session identifier.

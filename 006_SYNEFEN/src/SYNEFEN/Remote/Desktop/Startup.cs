@@ -54,9 +54,8 @@ internal static class Program
         chat.SetAction(r => UiHost.StartChat(r.GetValue(chatSessionId)!));
         root.Subcommands.Add(chat);
 
-        var serverUrl = new Option<string>("--ServerUrl") { Description = "The server's address.", DefaultValueFactory = _ => Lib.ServerSettings.BaseUrl };
-        var agent = new Command("agent", "Runs the agent of a session until stopped.") { serverUrl };
-        agent.SetAction((r, ct) => RunAgentAsync(r.GetValue(sessionId), r.GetValue(serverUrl)!, ct));
+        var agent = new Command("agent", "Runs the agent of a session until stopped.");
+        agent.SetAction((r, ct) => RunAgentAsync(r.GetValue(sessionId), Lib.ServerSettings.BaseUrl, ct));
         root.Subcommands.Add(agent);
 
         root.Subcommands.Add(JsonListCommand("enum-monitors", "Writes the monitor layout as JSON.", MonitorEnumeratorList));
