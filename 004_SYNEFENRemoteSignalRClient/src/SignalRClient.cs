@@ -35,7 +35,7 @@ public sealed class SignalRClient : IAsyncDisposable
     private readonly object terminalLock = new();
     private McpTunnel tunnel;
     private IPtySession terminal;
-    private IDisposable chat;
+    private ChatBridge chat;
 
     /// <summary>The running agent; null before one starts.</summary>
     public static SignalRClient GetInstance => instance;
@@ -75,6 +75,15 @@ public sealed class SignalRClient : IAsyncDisposable
         connection.On<int, int>("TerminalResize", (cols, rows) => terminal?.Resize(cols, rows));
         connection.On("TerminalEnd", EndTerminal);
         connection.On("EndSession", () => { ended.TrySetResult(); });
+        connection.On("GetMonitors", () => Task.Run(() => connection.SendAsync("Monitors", sessionId, Provider.GetMonitors())));
+        connection.On<string, string, bool>("CreateLocalTempUser", (username, password, admin) =>
+            Task.Run(() => Call("creating the temporary account", () => Provider.CreateLocalTempUser(username, password, admin))));
+        connection.On<string>("Execute", command => Task.Run(() => ExecuteAsync(command)));
+        connection.On<string>("OpenFileLocation", path => Task.Run(() => Call("opening the file location", () => Provider.OpenFileLocation(path))));
+        // The bridge queues what comes before the chat window connects, so it is there before the handshake.
+        if (OperatingSystem.IsWindows())
+            chat = new ChatBridge(sessionId);
+        connection.On<ChatMessage>("ChatToUser", message => chat?.SendToUser(message));
         instance = this;
     }
 
@@ -112,6 +121,28 @@ public sealed class SignalRClient : IAsyncDisposable
             log.Error(sessionId + ": session setup failed", e);
             ShowErrorMessageWebsupporter(e.Message);
         }
+    }
+
+    /// <summary>A call that answers nothing; its failure is told to the supporter, as a failed setup is.</summary>
+    private void Call(string what, Action call)
+    {
+        try
+        {
+            call();
+        }
+        catch (Exception e)
+        {
+            log.Error($"{sessionId}: {what} failed", e);
+            ShowErrorMessageWebsupporter(e.Message);
+        }
+    }
+
+    /// <summary>Runs a command line through the provider and answers whether it succeeded.</summary>
+    private Task ExecuteAsync(string command)
+    {
+        bool succeeded = false;
+        Call("executing a command", () => succeeded = Provider.Execute(command).GetAwaiter().GetResult());
+        return connection.SendAsync("ExecuteResult", sessionId, succeeded);
     }
 
     /// <summary>A message for the supporter's console.</summary>
@@ -264,11 +295,9 @@ public sealed class SignalRClient : IAsyncDisposable
     [SupportedOSPlatform("windows")]
     private void StartChat()
     {
-        var bridge = new ChatBridge(sessionId);
-        bridge.MessageFromUser += message => _ = connection.SendAsync("ChatFromUser", sessionId, message);
-        connection.On<ChatMessage>("ChatToUser", bridge.SendToUser);
-        bridge.Start();
-        chat = bridge;
+        chat.MessageFromUser += message => _ = connection.SendAsync("ChatFromUser", sessionId, message);
+        chat.Start();
+        (Provider as WindowsToolProvider)?.StartChatWindow();
     }
 
     public async ValueTask DisposeAsync()

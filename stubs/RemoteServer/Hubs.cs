@@ -40,6 +40,10 @@ public sealed class AgentHub(Sessions sessions) : Hub
     public void TerminalEnded(string sessionId, int exitCode) => sessions.Get(sessionId).TerminalExit = exitCode;
 
     public void ChatFromUser(string sessionId, JsonElement message) => sessions.Get(sessionId).ChatFromUser.Enqueue(message.Clone());
+
+    public void Monitors(string sessionId, JsonElement monitors) => sessions.Get(sessionId).Monitors?.TrySetResult(monitors.Clone());
+
+    public void ExecuteResult(string sessionId, bool succeeded) => sessions.Get(sessionId).Executed?.TrySetResult(succeeded);
 }
 
 /// <summary>The hub of the MCP tunnel: frames relayed between an MCP client and the agent.</summary>

@@ -18,6 +18,8 @@ public sealed class SessionState
     public readonly ConcurrentQueue<JsonElement> ChatFromUser = new();
     public readonly StringBuilder TerminalOutput = new();
     public int? TerminalExit;
+    public TaskCompletionSource<JsonElement>? Monitors;
+    public TaskCompletionSource<bool>? Executed;
 }
 
 /// <summary>The chunks of one tool call, complete once the chunk marked last arrives.</summary>

@@ -75,6 +75,15 @@ public static class Supporter
 
         s.MapPost("/end", (string id, Sessions sessions, IHubContext<AgentHub> hub) => ToAgent(sessions, hub, id, "EndSession"));
 
+        s.MapGet("/monitors", (string id, Sessions sessions, IHubContext<AgentHub> hub) =>
+            Answer(sessions.Get(id).Monitors = new(TaskCreationOptions.RunContinuationsAsynchronously), ToAgent(sessions, hub, id, "GetMonitors")));
+        s.MapPost("/temp-user", (string id, AgentCall call, Sessions sessions, IHubContext<AgentHub> hub) =>
+            ToAgent(sessions, hub, id, "CreateLocalTempUser", call.Username, call.Password, call.Admin ?? false));
+        s.MapPost("/execute", (string id, AgentCall call, Sessions sessions, IHubContext<AgentHub> hub) =>
+            Answer(sessions.Get(id).Executed = new(TaskCreationOptions.RunContinuationsAsynchronously), ToAgent(sessions, hub, id, "Execute", call.Command)));
+        s.MapPost("/open-file-location", (string id, AgentCall call, Sessions sessions, IHubContext<AgentHub> hub) =>
+            ToAgent(sessions, hub, id, "OpenFileLocation", call.Path));
+
         // The MCP client's side of the tunnel: a JSON-RPC frame in, the agent's answer out.
         app.MapPost("/mcp/{id}", async (string id, HttpRequest request, Sessions sessions, IHubContext<TunnelHub> tunnel) =>
         {
@@ -108,6 +117,16 @@ public static class Supporter
         return Results.Text(pending.Task.Result, "application/json");
     }
 
+    /// <summary>What the agent sends back for a call, once the call has reached it.</summary>
+    private static async Task<IResult> Answer<T>(TaskCompletionSource<T> answer, Task<IResult> call)
+    {
+        var sent = await call;
+        if (sent is IStatusCodeHttpResult { StatusCode: 503 }) return sent;
+        return await Task.WhenAny(answer.Task, Task.Delay(Wait)) == answer.Task
+            ? Results.Json(answer.Task.Result)
+            : Results.Problem("The agent did not answer in time.", statusCode: 504);
+    }
+
     private static async Task<IResult> Share(Sessions sessions, IHubContext<AgentHub> hub, string id, string method)
     {
         var state = sessions.Get(id);
@@ -128,4 +147,6 @@ public static class Supporter
     }
 
     public sealed record TerminalStart(string? Shell, string? RunAs, int? Cols, int? Rows);
+
+    public sealed record AgentCall(string? Username, string? Password, bool? Admin, string? Command, string? Path);
 }

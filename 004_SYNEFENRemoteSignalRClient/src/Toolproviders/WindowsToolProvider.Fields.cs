@@ -82,6 +82,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         /// <summary>The answer of the last audited registry write, as it ran.</summary>
         private List<AgentToolResultChunk> appliedRegistryChunks;
 
+        /// <summary>The temporary local account this session created; Cleanup removes it.</summary>
+        private LocalUserManager tempUser;
+
         public WindowsToolProvider(string sessionId) : base(sessionId)
         {
             try

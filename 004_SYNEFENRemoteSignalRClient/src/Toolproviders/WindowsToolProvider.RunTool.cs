@@ -135,10 +135,17 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                   ?? throw new InvalidOperationException("Every temporary account name for this session is taken.");
             var user = new LocalUserManager(name);
             user.CreateUser(password, "SYNEFEN Remote", "Temporary account for session " + sessionId, true, true);
+            tempUser = user;
             user.AddToGroup(admin ? WellKnownSidType.BuiltinAdministratorsSid : WellKnownSidType.BuiltinUsersSid);
             if (LocalUserManager.NeedsToBeAddedToRdpGroup(name))
                 user.AddToGroup(WellKnownSidType.BuiltinRemoteDesktopUsersSid);
+            // An account left behind stops working a day later.
+            user.SetAccountExpirationDate(DateTime.Now.AddDays(1));
+            user.CreateProfile();
+            user.UpdateProfileRegistry();
             log.Info($"{sessionId}: created the temporary local user '{name}'{(admin ? " (administrator)" : string.Empty)}");
+            if (!string.Equals(name, username, StringComparison.OrdinalIgnoreCase))
+                SignalRClient.GetInstance?.ShowErrorMessageWebsupporter($"The temporary account was created as '{name}'.");
         }
 
         /// <summary>Runs a command line as the desktop user (as the agent when it already is that user); true when it exits 0.</summary>
@@ -155,13 +162,25 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             return !result.TimedOut && result.ExitCode == 0;
         });
 
-        /// <summary>Ends every held sign-in and directory connection; a session's must not outlive it.</summary>
+        /// <summary>Ends every held sign-in and directory connection and removes the session's temporary account; neither may outlive it.</summary>
         public override void Cleanup()
         {
             DisposeAdCredential("the session ended");
             DisposeDnsCredential("the session ended");
             DisposeDhcpCredential("the session ended");
             DisposeWsusCredential("the session ended");
+            if (tempUser == null) return;
+            try
+            {
+                tempUser.CloseUserSession();
+                tempUser.DeleteProfile();
+                tempUser.Delete();
+            }
+            catch (Exception e)
+            {
+                log.Warn($"{sessionId}: the temporary local user '{tempUser.Username}' could not be removed", e);
+            }
+            tempUser = null;
         }
 
         /// <summary>Ends in-session helpers an earlier agent left behind.</summary>
@@ -182,6 +201,23 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 ImpersonationHelper.CreateNewProcess(commandLine, EffectiveUser, "Default", Path.GetDirectoryName(fileLocation), false)?.Dispose();
             else
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{fileLocation}\"") { UseShellExecute = false })?.Dispose();
+        }
+
+        /// <summary>Opens the session's chat window, the program's chat command, in the desktop user's session.</summary>
+        internal void StartChatWindow()
+        {
+            string arguments = "chat --ChatSessionId " + sessionId;
+            try
+            {
+                if (ShouldImpersonate)
+                    ImpersonationHelper.CreateNewProcess($"\"{Compat.ProcessPath}\" {arguments}", GetResolvedDesktopUser(), "Default", AppContext.BaseDirectory, false)?.Dispose();
+                else
+                    Process.Start(new ProcessStartInfo(Compat.ProcessPath, arguments) { UseShellExecute = false })?.Dispose();
+            }
+            catch (Exception e)
+            {
+                log.Warn(sessionId + ": the chat window could not be started", e);
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace SYNEFEN.Tests.Agent;
 
 /// <summary>
 /// The agent joined to the stand-in server as the program joins it, driven from the supporter's
-/// HTTP side: tool calls, session setup, the MCP share and the terminal.
+/// HTTP side: tool calls, session setup, the server's other calls, the MCP share and the terminal.
 /// </summary>
 [Collection(RemoteServerCollection.Name)]
 public class AgentTests(RemoteServerFixture server)
@@ -103,6 +103,23 @@ public class AgentTests(RemoteServerFixture server)
 
         var messages = await EventuallyAsync(() => http.GetFromJsonAsync<string[]>(server.BaseUrl + "/sessions/setup-1/messages"), m => m.Length > 0);
         Assert.Contains(messages, m => m.Contains("RDP on Unix is not supported"));
+    }
+
+    [Fact]
+    public async Task MonitorsTempUserExecuteAndFileLocationAnswerOrTellTheRefusalAndTheAgentServesOn()
+    {
+        await using var agent = await ConnectAsync("calls-1");
+
+        Assert.Equal(0, (await http.GetFromJsonAsync<JsonElement>(server.BaseUrl + "/sessions/calls-1/monitors")).GetArrayLength());
+        await PostAsync("/sessions/calls-1/temp-user", new { username = "tmp1", password = "pw", admin = false });
+        Assert.False((await PostAsync("/sessions/calls-1/execute", new { command = "true" })).GetBoolean());
+        await PostAsync("/sessions/calls-1/open-file-location", new { path = "/tmp" });
+
+        var messages = await EventuallyAsync(() => http.GetFromJsonAsync<string[]>(server.BaseUrl + "/sessions/calls-1/messages"), m => m.Length >= 3);
+        Assert.Contains(messages, m => m.Contains("local user account is not yet supported on Unix"));
+        Assert.Contains(messages, m => m.Contains("Execute on Unix is not yet supported"));
+        Assert.Contains(messages, m => m.Contains("Opening a file location on Unix is not supported"));
+        Assert.True((await PostAsync("/sessions/calls-1/tools/routes"))[0].GetProperty("isLast").GetBoolean());
     }
 
     [Fact]
