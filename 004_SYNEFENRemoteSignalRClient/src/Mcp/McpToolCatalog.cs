@@ -22,14 +22,14 @@ internal static class McpToolCatalog
     {
         new("inventory", "inventory", "Hardware and system overview of the remote computer.", Array.Empty<string>()),
         new("routes", "routes", "The IPv4 routing table.", Array.Empty<string>()),
-        new("installed-software", "installed-software", "Installed programs and their versions.", Array.Empty<string>()),
-        new("services", "services", "The system services and their state.", Array.Empty<string>()),
-        new("users", "users", "Who is signed in.", Array.Empty<string>()),
+        new("installed-software", "installed-software", "Installed programs and their versions.", Array.Empty<string>(), On: Os.Unix),
+        new("services", "services", "The system services and their state.", Array.Empty<string>(), On: Os.Unix),
+        new("users", "users", "Who is signed in.", Array.Empty<string>(), On: Os.Unix),
         new("scheduled-tasks", "scheduled-tasks", "Scheduled tasks; action 'detail' shows one task.", new[] { "action", "name" },
             new[] { "list", "detail" }),
-        new("service-start", "service-start", "Starts a service.", new[] { "name" }),
-        new("service-stop", "service-stop", "Stops a service.", new[] { "name" }),
-        new("service-restart", "service-restart", "Restarts a service.", new[] { "name" }),
+        new("service-start", "service-start", "Starts a service.", new[] { "name" }, On: Os.Unix),
+        new("service-stop", "service-stop", "Stops a service.", new[] { "name" }, On: Os.Unix),
+        new("service-restart", "service-restart", "Restarts a service.", new[] { "name" }, On: Os.Unix),
         new("file-read", "file-read", "Reads a text file; tail=true with a cursor follows a growing file.", new[] { "path",
             ToolAnswerCaps.ChunksParameter, "tail", "cursor" }),
         new("folder-download", "folder-download", "Zips a folder and gives a download link.", new[] { "path" }),
@@ -119,7 +119,7 @@ internal static class McpToolCatalog
     /// <summary>The tools for the provider of this platform.</summary>
     internal static List<McpTool> For(ToolProvider provider)
     {
-        Os here = OperatingSystem.IsWindows() ? Os.Windows : Os.Unix;
+        Os here = provider is WindowsToolProvider ? Os.Windows : Os.Unix;
         var tools = new List<McpTool>();
         foreach (Entry entry in Entries.Where(e => e.On == Os.All || e.On == here))
         {
