@@ -477,6 +477,21 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             return RunInSessionJson("enum-monitor-details", "mondet", () => new List<SYNEFEN.Remote.Lib.AgentTools.MonitorDetail>());
         }
 
+        // The desktop user's clipboard: a process outside session 0 reads its own; the session-0
+        // agent reads it in the desktop user's session, where the monitor helpers run.
+        protected override string ReadClipboard()
+        {
+            if (System.Diagnostics.Process.GetCurrentProcess().SessionId != 0)
+                return base.ReadClipboard();
+            var sessionUser = GetResolvedDesktopUser()
+                ?? throw new ClipboardUnavailableException("No user is signed in at the console, so there is no clipboard to read.");
+            using var token = ImpersonationHelper.GetUserAccessToken(sessionUser);
+            var result = UserProcess.Run("powershell -NoProfile -Command \"[Console]::OutputEncoding = [Text.Encoding]::UTF8; Get-Clipboard -Raw\"",
+                token, "Default", Array.Empty<byte>(), TimeSpan.FromSeconds(10));
+            using var reader = new StreamReader(new MemoryStream(result.Output));
+            return reader.ReadToEnd();
+        }
+
         // Runs "<appexe> <subcommand> --out <file>" in the interactive desktop session and
         // deserializes the JSON it writes into a list of T. A failed launch or an error falls back
         // to onSoftFailure; a timeout or a missing output file yields an empty list.
