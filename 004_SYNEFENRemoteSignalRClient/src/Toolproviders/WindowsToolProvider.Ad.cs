@@ -254,7 +254,6 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 {
                     string member = Require(p, "member");
                     bool added = ad.AddMember(Dn(), member);
-                    if (added) membershipsAdded?.Add(dn);
                     return AdLines(dn, added ? string.Empty : "already a member");
                 }
                 case "remove-member":
