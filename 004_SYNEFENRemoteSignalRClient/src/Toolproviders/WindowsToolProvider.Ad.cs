@@ -170,9 +170,21 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 case "attributes":
                     return AdKeyValue(ad.ReadAttributes(Dn()));
                 case "members":
-                    return AdObjectTable(ad.Members(Dn(), linkDates), linkDates);
                 case "member-of":
-                    return AdObjectTable(ad.MemberOf(Dn(), IsTrue(p, "includePrimary"), linkDates), linkDates);
+                {
+                    bool truncated;
+                    var rows = action == "members" ? ad.Members(Dn(), out truncated, linkDates)
+                        : ad.MemberOf(Dn(), out truncated, IsTrue(p, "includePrimary"), linkDates);
+                    int removed = ad.LastRemovedLinkRecords;
+                    // Dates this connection's account could not read are asked again as the signed-in operator.
+                    if (linkDates && ad.LastLinkDatesWorthRetrying && _adCredential != null && !ReferenceEquals(ad, _adOperatorSlot.Manager))
+                        removed = WithDirectory(true, true, op => (action == "members" ? op.FillMemberLinkDates(rows, dn)
+                            : op.FillMemberOfLinkDates(rows, dn)) ? op.LastRemovedLinkRecords : removed);
+                    var chunks = AdObjectTable(rows, linkDates);
+                    if (truncated) chunks[^1].Cursor = "truncated";
+                    if (removed > 0) chunks[^1].Pairs.Add(new AgentToolPair("removedLinkRecords", removed.ToString(CultureInfo.InvariantCulture)));
+                    return chunks;
+                }
                 case "attr-history":
                     return AdAttrHistoryTable(ad.ReadAttributeHistory(Dn()));
                 case "gpo-links":
