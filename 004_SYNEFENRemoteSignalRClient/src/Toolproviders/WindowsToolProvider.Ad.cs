@@ -66,9 +66,17 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 }
                 try
                 {
-                    return WithDirectory(true, false, ad => AdCopyActions.IsCopyWrite(action)
-                        ? AdAuditedCopy(action, p, ad)
-                        : AdAuditedWrite(action, p, ad));
+                    return WithDirectory(true, false, ad =>
+                    {
+                        int gpoNames = ad.GpoNamesGeneration;
+                        var chunks = AdCopyActions.IsCopyWrite(action)
+                            ? AdAuditedCopy(action, p, ad)
+                            : AdAuditedWrite(action, p, ad);
+                        // A GPO this write created, renamed or deleted leaves the other connection's names stale.
+                        if (ad.GpoNamesGeneration != gpoNames)
+                            ForgetGpoNamesElsewhere(ReferenceEquals(ad, _adOperatorSlot.Manager) ? _adOperatorSlot : null);
+                        return chunks;
+                    });
                 }
                 catch (Exception ex)
                 {
