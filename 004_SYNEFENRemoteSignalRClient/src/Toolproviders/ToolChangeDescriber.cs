@@ -21,9 +21,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             var s = new ChangeLogSubject
             {
                 Kind = KindOf(tool, action),
-                Id = First(p, "pid", "sessionId", "fileId", "id", "volume", "updateId"),
-                Name = First(p, "name", "username", "group", "taskName", "service", "user", "client"),
-                Path = First(p, "path", "source", "key"),
+                Id = First(p, "pid", "sessionId", "fileId", "id", "volume", "updateId", "address", "sourceId"),
+                Name = First(p, "name", "username", "group", "taskName", "service", "user", "client", "partner"),
+                Path = First(p, "path", "source", "key", "context"),
                 NewPath = First(p, "dest", "newName"),
                 Parent = First(p, "zone", "scope", "server"),
             };
