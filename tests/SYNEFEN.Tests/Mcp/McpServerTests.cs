@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using SYNEFEN.Remote.SignalR.Client.Audit;
 using SYNEFEN.Remote.SignalR.Client.Mcp;
+using SYNEFEN.Remote.SignalR.Client.Toolproviders;
 using Xunit;
 
 namespace SYNEFEN.Tests.Mcp;
@@ -75,5 +76,17 @@ public class McpServerTests
         Assert.InRange(System.Text.Encoding.UTF8.GetByteCount(frame), 800_000, 921_600);
         var text = (string)JsonNode.Parse(frame)!["result"]!["content"]![0]!["text"]!;
         Assert.EndsWith("[truncated: the answer was too large to send]", text);
+    }
+
+    [Fact]
+    public void TheToolListHoldsWhatTheSessionsProviderAnswers()
+    {
+        var unix = McpToolCatalog.For(new UnixToolProvider("s-u")).Select(t => t.Name).ToList();
+        var windows = McpToolCatalog.For(new WindowsToolProvider("s-w")).Select(t => t.Name).ToList();
+        string[] unixOnly = { "installed-software", "services", "users", "service-start", "service-stop", "service-restart" };
+        Assert.Equal(unixOnly, unixOnly.Intersect(unix));
+        Assert.Empty(unixOnly.Intersect(windows));
+        Assert.Contains("local-users", windows);
+        Assert.DoesNotContain("local-users", unix);
     }
 }
