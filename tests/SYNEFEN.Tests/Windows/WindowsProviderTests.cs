@@ -59,6 +59,10 @@ public class WindowsProviderTests
         Assert.Equal("registry-key", ToolChangeDescriber.SubjectOf("registry", "deletekey", P("path", @"HKLM\A")).Kind);
         Assert.Equal(("open-file", "7"), (ToolChangeDescriber.SubjectOf("open-files", "open-file-close", P("fileId", "7")) is var f ? (f.Kind, f.Id) : default));
         Assert.Null(ToolChangeDescriber.SubjectOf("shares", "share-add", P("description", "only")));
+        var lease = ToolChangeDescriber.SubjectOf("dhcp", "delete-lease", P("scope", "10.0.0.0", "address", "10.0.0.7"));
+        Assert.Equal(("10.0.0.7", "10.0.0.0"), (lease.Id, lease.Parent));
+        var sync = ToolChangeDescriber.SubjectOf("group-policy", "replicate", P("context", "DC=corp", "sourceId", "6f1c", "partner", "DC2"));
+        Assert.Equal(("6f1c", "DC2", "DC=corp"), (sync.Id, sync.Name, sync.Path));
 
         var rename = Assert.Single(ToolChangeDescriber.ChangesOf("registry", "renamekey", P("path", @"HKLM\A\B\", "newName", "C")));
         Assert.Equal(("name", "B", "C"), (rename.Attr, rename.Old, rename.New));
