@@ -110,20 +110,9 @@ public sealed class SignalRClient : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    private void Setup(SetupData data)
-    {
-        try
-        {
-            Provider.ClientSetup(connection, data);
-        }
-        catch (Exception e)
-        {
-            log.Error(sessionId + ": session setup failed", e);
-            ShowErrorMessageWebsupporter(e.Message);
-        }
-    }
+    private void Setup(SetupData data) => Call("session setup", () => Provider.ClientSetup(connection, data));
 
-    /// <summary>A call that answers nothing; its failure is told to the supporter, as a failed setup is.</summary>
+    /// <summary>A call that answers nothing, session setup among them; its failure is told to the supporter.</summary>
     private void Call(string what, Action call)
     {
         try

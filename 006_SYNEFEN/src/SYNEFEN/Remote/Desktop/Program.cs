@@ -52,23 +52,14 @@ class LogUtility
         var commandLineArgs = Environment.GetCommandLineArgs();
         // Only the first --SessionId argument is registered. Both "--SessionId=<id>" and
         // "--SessionId <id>" forms are accepted; a trailing flag with no value registers null.
+        // The chat window's --ChatSessionId names a session too, and is masked the same way.
+        foreach (var option in new[] { "--SessionId", "--ChatSessionId" })
         for (int i = 0; i < commandLineArgs.Length; i++)
         {
             var arg = commandLineArgs[i];
             int eq = arg.IndexOf('=');
             // The prefix match ignores case, so "--sessionid=..." is also caught.
-            if (arg.StartsWith("--SessionId", StringComparison.OrdinalIgnoreCase))
-            {
-                Lib.LogRedaction.RegisterSessionId(eq >= 0 ? arg.Substring(eq + 1) : (i + 1 < commandLineArgs.Length ? commandLineArgs[i + 1] : null));
-                break;
-            }
-        }
-        // The chat window's --ChatSessionId names a session too, and is masked the same way.
-        for (int i = 0; i < commandLineArgs.Length; i++)
-        {
-            var arg = commandLineArgs[i];
-            int eq = arg.IndexOf('=');
-            if (arg.StartsWith("--ChatSessionId", StringComparison.OrdinalIgnoreCase))
+            if (arg.StartsWith(option, StringComparison.OrdinalIgnoreCase))
             {
                 Lib.LogRedaction.RegisterSessionId(eq >= 0 ? arg.Substring(eq + 1) : (i + 1 < commandLineArgs.Length ? commandLineArgs[i + 1] : null));
                 break;
