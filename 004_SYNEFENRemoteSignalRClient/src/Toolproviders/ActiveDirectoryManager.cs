@@ -1099,7 +1099,7 @@ public sealed partial class ActiveDirectoryManager : IAdAuditDirectory, IDisposa
         if (wanted.Contains("user")) parts.Add("(&(objectCategory=person)(objectClass=user))");
         if (wanted.Contains("group")) parts.Add("(objectCategory=group)");
         if (wanted.Contains("computer")) parts.Add("(objectCategory=computer)");
-        if (wanted.Contains("ou") || wanted.Contains("container")) parts.Add(ContainerClasses);
+        if (wanted.Contains("ou") || wanted.Contains("container")) parts.Add("(|" + ContainerClasses + ")");
         // Only unknown types were given: a filter that can match nothing is returned, rather than
         // falling back to everything.
         if (parts.Count == 0) return "(objectClass=nonexistent-synefen-type)";
@@ -1301,7 +1301,7 @@ public sealed partial class ActiveDirectoryManager : IAdAuditDirectory, IDisposa
         const long AccountDisable = 0x2, LockedOut = 0x10, NoPasswordRequired = 0x20,
                    PasswordNeverExpires = 0x10000, PasswordExpired = 0x800000,
                    TrustedForDelegation = 0x80000, NotDelegated = 0x100000,
-                   SmartcardRequired = 0x400000;
+                   SmartcardRequired = 0x40000;
         if ((uac & AccountDisable) != 0) flags.Add("disabled");
         if ((uac & LockedOut) != 0) flags.Add("locked out");
         if ((uac & NoPasswordRequired) != 0) flags.Add("no password required");
