@@ -83,9 +83,17 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 return "This account is locked out (since " + locked + "). This domain does not unlock " +
                        "accounts automatically - it stays locked until it is unlocked here.";
 
-            // Unchecked here: IsLockedOut already returned false on overflow, so reaching this
-            // line means the sum fits.
-            var published = lockoutTimeTicks + Math.Abs(lockoutDurationTicks);
+            // IsLockedOut reads an overflowing window as still locked, so an end that cannot be
+            // computed here drops the unlock time from the sentence.
+            long published;
+            try
+            {
+                published = checked(lockoutTimeTicks + Math.Abs(lockoutDurationTicks));
+            }
+            catch (OverflowException)
+            {
+                return "This account is locked out (since " + locked + ").";
+            }
             string until;
             try
             {

@@ -184,6 +184,7 @@ public class DirectoryRulesTests
     [InlineData(1L, 0L, 1_000_000_000L, true)]           // duration 0: never unlocks by itself
     [InlineData(1L, -600L, 600L, false)]                 // the lockout ends at exactly time + |duration|
     [InlineData(long.MaxValue - 5, -600L, 0L, true)]     // an end past the filetime range has not come
+    [InlineData(1L, long.MinValue, 0L, true)]            // a window too wide to measure has not run out
     public void LockoutRunsOutOnTheAgentsClock(long lockoutTime, long duration, long nowOffset, bool locked)
     {
         var start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
