@@ -75,8 +75,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.DhcpServer
 
         internal enum DhcpForceFlag : uint
         {
-            NoForce,
-            FullForce
+            NoForce = 1,
+            FullForce = 0
         }
 
 
