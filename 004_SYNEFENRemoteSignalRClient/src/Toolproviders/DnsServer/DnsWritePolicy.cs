@@ -93,8 +93,10 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.DnsServer
             string value = (d ?? string.Empty).Trim();
             IPAddress address;
             // An IPv6 address is refused for A even when it parses, and the reverse holds for AAAA
-            // below. The value returned is the parsed form, not the input text.
-            if (!IPAddress.TryParse(value, out address) || address.AddressFamily != AddressFamily.InterNetwork)
+            // below. A short or zero-padded form, which the parser reads as another address, is
+            // refused: only the four plain decimal octets are taken.
+            if (!IPAddress.TryParse(value, out address) || address.AddressFamily != AddressFamily.InterNetwork ||
+                address.ToString() != value)
                 throw new ArgumentException($"'{value}' is not an IPv4 address.");
             return address.ToString();
         }
