@@ -24,6 +24,7 @@ public class DhcpRulesTests
         Assert.Contains("not on this server", DhcpWritePolicy.RefuseCreateReservation(null, "192.168.1.20",
             "aa-bb-cc-dd-ee-ff", Array.Empty<DhcpReservation>(), Array.Empty<DhcpLease>()));
         Assert.Contains("not an IPv4", Create("fe80::1", "aa-bb-cc-dd-ee-ff"));
+        Assert.Contains("not an IPv4", Create("192.168.20", "aa-bb-cc-dd-ee-ff"));
         Assert.Contains("needs the client's MAC", Create("192.168.1.20", "  "));
         Assert.Contains("does not look like a MAC", Create("192.168.1.20", "aa-bb-cc"));
         Assert.Contains("outside 192.168.1.0", Create("192.168.1.201", "aa-bb-cc-dd-ee-ff"));

@@ -28,8 +28,10 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.DhcpServer
                 return "That scope is not on this server any more. Refresh and try again.";
             }
 
-            // IPv6 and unparseable text are both refused. The message quotes the untrimmed input.
-            if (!IPAddress.TryParse((ipAddress ?? string.Empty).Trim(), out IPAddress? ip) || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+            // IPv6 and unparseable text are both refused, and so is a short or zero-padded form,
+            // which the parser reads as another address. The message quotes the untrimmed input.
+            if (!IPAddress.TryParse((ipAddress ?? string.Empty).Trim(), out IPAddress? ip) || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork
+                || ip.ToString() != ipAddress.Trim())
             {
                 return $"'{ipAddress}' is not an IPv4 address.";
             }

@@ -525,14 +525,15 @@ internal static class ReverseName
     /// null when the text is not an IP address at all.</summary>
     internal static string? ForAddress(string address)
     {
-        // Input is trimmed before parsing. Anything that is not an IP address gives null.
+        // Input is trimmed before parsing. Anything that is not an IP address gives null, and so
+        // does a short or zero-padded IPv4 form, which the parser reads as another address.
         if (string.IsNullOrWhiteSpace(address) ||
             !System.Net.IPAddress.TryParse(address.Trim(), out System.Net.IPAddress? ip))
             return null;
 
         byte[] b = ip.GetAddressBytes();
         if (b.Length == 4)
-            return $"{b[3]}.{b[2]}.{b[1]}.{b[0]}.in-addr.arpa";
+            return ip.ToString() == address.Trim() ? $"{b[3]}.{b[2]}.{b[1]}.{b[0]}.in-addr.arpa" : null;
 
         if (b.Length == 16)
         {
