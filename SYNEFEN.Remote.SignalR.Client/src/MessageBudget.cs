@@ -299,7 +299,7 @@ internal static class MessageBudget
         // An absent cell becomes an empty one.
         var cells = row.Select(c => c ?? string.Empty).ToList();
         var currentLength = cells.Select(c => c.Length).ToArray();
-        var originalLength = cells.ToArray();
+        var originalCells = cells.ToArray();
         rowBytes = Measure(cells);
 
         // A budget below the row's irreducible core ends the loop rather than
@@ -335,7 +335,7 @@ internal static class MessageBudget
             }
 
             // The marker reports the cell's original length, not its length after earlier cuts.
-            var marker = TruncatedSuffix(originalLength[biggest].Length);
+            var marker = TruncatedSuffix(originalCells[biggest].Length);
             // Measure counts the two quotes of a JSON string. The cell's own quotes already
             // account for them, so they are subtracted here.
             var markerJson = Measure(marker) - 2; // the marker's own JSON string markup is fixed cost
@@ -353,7 +353,7 @@ internal static class MessageBudget
             {
                 // The prefix's JSON markup counts against what it buys - the same
                 // 2-byte allowance as above.
-                var prefixBytes = Math.Max(1, Measure(originalLength[biggest].Substring(0, cellLength)) - 2);
+                var prefixBytes = Math.Max(1, Measure(originalCells[biggest].Substring(0, cellLength)) - 2);
                 // This turns the byte target into a character count, assuming bytes are spread
                 // evenly across the prefix. For example, 1000 chars measuring 2000 bytes with 670
                 // wanted gives 335. The cap of cellLength - 1 makes every round strictly shorter.
@@ -363,9 +363,9 @@ internal static class MessageBudget
 
             // The cut may move back one character, so the estimate ends up slightly under the
             // target, never over it.
-            keep = SafeCut(originalLength[biggest], keep);
+            keep = SafeCut(originalCells[biggest], keep);
             currentLength[biggest] = keep;
-            cells[biggest] = originalLength[biggest].Substring(0, keep) + marker;
+            cells[biggest] = originalCells[biggest].Substring(0, keep) + marker;
             rowBytes = Measure(cells);
         }
 

@@ -46,8 +46,8 @@ namespace SYNEFEN.Remote.Lib.Windows
             {
                 IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
                 // Matches on port alone, so a listener on any local address counts.
-                IPEndPoint[] connections = properties.GetActiveTcpListeners();
-                foreach (var endpoint in connections)
+                IPEndPoint[] listeners = properties.GetActiveTcpListeners();
+                foreach (var endpoint in listeners)
                 {
                     if (endpoint.Port == port)
                         return true;

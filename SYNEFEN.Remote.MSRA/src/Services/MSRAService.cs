@@ -98,7 +98,7 @@ namespace SYNEFEN.Remote.MSRA.Services
 
         #region ClassMethods
 
-        public MSRAService(bool quickSuport)
+        public MSRAService(bool quickSupport)
         {
             log.DebugFormat("Constructor called DEBUG_MODE={0}", DEBUG_MODE);
 
@@ -107,7 +107,7 @@ namespace SYNEFEN.Remote.MSRA.Services
                 // Dev build is inside a Visual Studio project, while release build is not
                 ExeDir = DEBUG_EXE_DIR;
             }
-            else if (quickSuport)
+            else if (quickSupport)
             {
                 // Quick support session: the helper lives in the user's local application data
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);

@@ -34,20 +34,20 @@ internal sealed class ChangeLogVerification
 
     internal List<KeyValuePair<string, string>> ToPairs()
     {
-        var i = CultureInfo.InvariantCulture;
+        var invariant = CultureInfo.InvariantCulture;
         var pairs = new List<KeyValuePair<string, string>>
         {
             new("state", State ?? StateUnavailable),
-            new("files", Files.ToString(i)),
-            new("entries", Entries.ToString(i)),
+            new("files", Files.ToString(invariant)),
+            new("entries", Entries.ToString(invariant)),
         };
         // The broken rows appear only after Break, so a healthy result keeps its row set short.
         if (BrokenFile != null)
         {
             pairs.Add(new KeyValuePair<string, string>("firstBroken",
-                BrokenFile + " #" + BrokenSeq.ToString(i)));
+                BrokenFile + " #" + BrokenSeq.ToString(invariant)));
             pairs.Add(new KeyValuePair<string, string>("firstBrokenFile", BrokenFile));
-            pairs.Add(new KeyValuePair<string, string>("firstBrokenSeq", BrokenSeq.ToString(i)));
+            pairs.Add(new KeyValuePair<string, string>("firstBrokenSeq", BrokenSeq.ToString(invariant)));
             pairs.Add(new KeyValuePair<string, string>("firstBrokenReason", BrokenReason ?? string.Empty));
         }
         if (From != null) pairs.Add(new KeyValuePair<string, string>("from", ChangeLogPolicy.FormatTime(From.Value)));
@@ -147,29 +147,29 @@ internal static class ChangeLogFiles
             // A short read means the file shrank under us; stop rather than yield a half-built
             // line.
             if (ReadFully(fs, buf, toRead) < toRead) yield break;
-            int end2 = toRead;
+            int pieceEnd = toRead;
             for (int i = toRead - 1; i >= 0; i--)
             {
                 if (buf[i] != 0x0A) continue;
                 long at = pos + i;
                 // The bytes after this newline, plus any carried from later blocks, form one whole
                 // line ending at barrier.
-                if (barrier >= 0) yield return Line(buf, i + 1, end2, carry, oversized, at + 1, barrier);
+                if (barrier >= 0) yield return Line(buf, i + 1, pieceEnd, carry, oversized, at + 1, barrier);
                 barrier = at;
                 carry = Array.Empty<byte>();
                 oversized = false;
-                end2 = i;
+                pieceEnd = i;
             }
             // the part of a line that continues into the next block read
-            if (barrier >= 0 && end2 > 0 && !oversized)
+            if (barrier >= 0 && pieceEnd > 0 && !oversized)
             {
                 // Once oversized, the rest of this line is skipped instead of growing carry.
-                if (carry.Length + end2 > MaxLineBytes) { oversized = true; carry = Array.Empty<byte>(); }
+                if (carry.Length + pieceEnd > MaxLineBytes) { oversized = true; carry = Array.Empty<byte>(); }
                 else
                 {
-                    var next = new byte[end2 + carry.Length];
-                    Buffer.BlockCopy(buf, 0, next, 0, end2);
-                    Buffer.BlockCopy(carry, 0, next, end2, carry.Length);
+                    var next = new byte[pieceEnd + carry.Length];
+                    Buffer.BlockCopy(buf, 0, next, 0, pieceEnd);
+                    Buffer.BlockCopy(carry, 0, next, pieceEnd, carry.Length);
                     carry = next;
                 }
             }

@@ -144,7 +144,7 @@ internal static class ChangeLogPolicy
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
 
-        StringBuilder steps = null;
+        StringBuilder sb = null;
 
         for (var i = 0; i < value.Length; i++)
             {
@@ -160,14 +160,14 @@ internal static class ChangeLogPolicy
                 // The builder is created only at the first lone surrogate, and the clean prefix is
                 // copied once. Input with no lone surrogates returns the same string instance
                 // without allocating.
-                steps ??= new StringBuilder(value.Substring(0, i), value.Length);
-                steps.Append('\uFFFD');
+                sb ??= new StringBuilder(value.Substring(0, i), value.Length);
+                sb.Append('\uFFFD');
                 }
             else
-                steps?.Append(c);
+                sb?.Append(c);
             }
 
-        return steps != null ? steps.ToString() : value;
+        return sb != null ? sb.ToString() : value;
     }
 
     // The shared bounding primitive: SHA-256 over the sanitized string's

@@ -322,7 +322,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Audit
                 // The target file is shielded from pruning even when it is old or the folder is
                 // over its cap.
                 var protect = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { target.Name };
-                var victims = ChangeLogPolicy.ChoosePrune(listing, now, _o.FolderCap, _o.RetentionMonths, protect, out var overCapKept);
+                var victims = ChangeLogPolicy.ChoosePrune(listing, now, _o.FolderCap, _o.RetentionMonths, protect, out var pruneReason);
                 if (victims.Count > 0)
                 {
                     var deleted = new List<ChangeLogFile>();
@@ -364,7 +364,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Audit
                             Action = "log-pruned",
                             Files = deleted,
                             Result = blockers.Count == 0 ? "ok" : "failed",
-                            Note = overCapKept + also,
+                            Note = pruneReason + also,
                         };
                         // The prune line goes in before the caller's line, so the caller's line
                         // follows it in both sequence and hash.
@@ -550,9 +550,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Audit
         public string? Record(ChannelAuditCall call, Exception? failure = null)
         {
             var result = ToolAuditFlow.ChannelResult(Line(call, "result"), failure, null, null, null, null);
-            var file = _append(result);
+            var written = _append(result);
             // Null means the line was written; otherwise the reason it was not.
-            return file.Ok ? null : file.Reason;
+            return written.Ok ? null : written.Reason;
         }
 
         /// <summary>

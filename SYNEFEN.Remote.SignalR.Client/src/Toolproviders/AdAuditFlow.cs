@@ -56,10 +56,10 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 }
 
                 AdChangeDescriber.NoteMembershipsAdded(refused, membershipsAdded ?? NoGroups);
-                var reason = append(refused);
+                var written = append(refused);
                 // Memberships are appended even on failure, since groups named in membershipsAdded
                 // may already have been granted.
-                Mark(ex, Unrecorded(begun, reason, AppendMemberships(action, p, begin, ad, append, membershipsAdded)));
+                Mark(ex, Unrecorded(begun, written, AppendMemberships(action, p, begin, ad, append, membershipsAdded)));
 
                 throw;
             }
@@ -181,9 +181,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             foreach (var group in groups ?? NoGroups)
             {
                 var after = ad.ReadAfter(group, AdChangeDescriber.BaseAttributes);
-                var reason = append(AdChangeDescriber.MembershipAdded(begin, action, p, group, after));
+                var written = append(AdChangeDescriber.MembershipAdded(begin, action, p, group, after));
                 // Keeps the first failure reason and ignores later ones.
-                unrecorded ??= reason.Ok ? (string?)null : reason.Reason;
+                unrecorded ??= written.Ok ? (string?)null : written.Reason;
             }
 
             return unrecorded;

@@ -899,10 +899,10 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             if (AdErrorMap.TryRead(ex, out _, out _)) directory = ex;
             else if (ex.InnerException != null && AdErrorMap.TryRead(ex.InnerException, out _, out _))
                 directory = ex.InnerException;
-            if (directory != null && AdErrorMap.TryRead(directory, out int code0, out string win0))
+            if (directory != null && AdErrorMap.TryRead(directory, out int ldapCode, out string win32))
             {
-                o.Ldap = code0;
-                o.Win32 = AdErrorMap.Win32Text(win0);
+                o.Ldap = ldapCode;
+                o.Win32 = AdErrorMap.Win32Text(win32);
             }
 
             // A connection that dropped mid-write produced no response at all: the server

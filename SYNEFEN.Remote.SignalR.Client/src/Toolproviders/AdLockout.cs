@@ -25,7 +25,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             // end time.
             if (lockoutDurationTicks == 0) return true;
 
-            long published;
+            long lockoutEnd;
             try
             {
                 // The duration is taken as a magnitude, so a negative policy interval and a
@@ -33,7 +33,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 var window = Math.Abs(lockoutDurationTicks);
                 // Checked so a sum past long.MaxValue throws instead of wrapping to a negative end
                 // time that would read as already over.
-                published = checked(lockoutTimeTicks + window);
+                lockoutEnd = checked(lockoutTimeTicks + window);
             }
             catch (OverflowException)
             {
@@ -54,7 +54,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             }
             // The lockout ends at exactly lockoutTime + window, so at that tick the account
             // already reads as unlocked.
-            return now < published;
+            return now < lockoutEnd;
         }
 
         /// <summary>
@@ -85,10 +85,10 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
 
             // IsLockedOut reads an overflowing window as still locked, so an end that cannot be
             // computed here drops the unlock time from the sentence.
-            long published;
+            long lockoutEnd;
             try
             {
-                published = checked(lockoutTimeTicks + Math.Abs(lockoutDurationTicks));
+                lockoutEnd = checked(lockoutTimeTicks + Math.Abs(lockoutDurationTicks));
             }
             catch (OverflowException)
             {
@@ -99,7 +99,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             {
                 // The end can fit in a long but still lie past the largest DateTime; the sentence
                 // then omits the unlock time.
-                until = DateTime.FromFileTimeUtc(published).ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
+                until = DateTime.FromFileTimeUtc(lockoutEnd).ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
             }
             catch (ArgumentOutOfRangeException)
             {

@@ -95,16 +95,16 @@ public static class GroupPolicyUtility
 		if (!string.IsNullOrWhiteSpace(user))
 			return Run($"/user \"{SafeArgument(user)}\" /h \"{outPath}\" /f", outPath, "HTML report");
 
-		const string userScope = "/scope computer /h";
+		const string computerScope = "/scope computer /h";
 		const string bothScopes = "/h";
 		// As SYSTEM the computer scope is tried first; otherwise both scopes are tried first.
 		// Whatever fails is retried with the other variant.
 		var system = IsRunningAsSystem();
-		if (Run($"{(system ? userScope : bothScopes)} \"{outPath}\" /f", outPath, "HTML report"))
+		if (Run($"{(system ? computerScope : bothScopes)} \"{outPath}\" /f", outPath, "HTML report"))
 			return true;
 
 		log.Info("gpresult produced no HTML report in the first scope; retrying with the other one");
-		return Run($"{(system ? bothScopes : userScope)} \"{outPath}\" /f", outPath, "HTML report (retry)");
+		return Run($"{(system ? bothScopes : computerScope)} \"{outPath}\" /f", outPath, "HTML report (retry)");
 	}
 
 	// gpresult rejects output paths above 127 characters as invalid parameters; checking up

@@ -747,20 +747,20 @@ internal partial class LocalUserManager
         // the BUILTIN groups.
         var sid = new SecurityIdentifier(sidType, null);
 
-        var groupSid = sid.Translate(typeof(NTAccount)) as NTAccount;
+        var groupAccount = sid.Translate(typeof(NTAccount)) as NTAccount;
 
         // We only want the group name which is the second part of NT literal
         // e.g. BUILTIN\Administrators --> Administrators
-        if (groupSid.Value.Contains("\\")) 
+        if (groupAccount.Value.Contains("\\")) 
         {
             // Only the part after the first backslash is kept. For example,
             // "BUILTIN\Administrators" becomes "Administrators".
-            return groupSid.Value.Split('\\')[1];
+            return groupAccount.Value.Split('\\')[1];
         }
         else
         {
             // Return whole thing, if no prefix exists
-            return groupSid.Value;
+            return groupAccount.Value;
         }
     }
     

@@ -23,15 +23,15 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 || guid == Guid.Empty)
                 return "That partner does not carry a source identifier, so there is nothing to replicate from.";
 
-            bool known1 = false;
+            bool listed = false;
             // The sync may proceed only when one listed neighbor matches both the source GUID and
             // the naming context, each compared case-insensitively. A GUID alone is not enough.
             foreach (ReplNeighbor neighbor in known)
                 if (string.Equals(neighbor.SourceDsaGuid, sourceGuid, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(neighbor.NamingContext, namingContext, StringComparison.OrdinalIgnoreCase))
-                { known1 = true; break; }
+                { listed = true; break; }
             // A blank partner name falls back to the words "That partner" in the message.
-            if (!known1)
+            if (!listed)
                 return (string.IsNullOrWhiteSpace(partnerName) ? "That partner" : partnerName)
                      + " is no longer a replication partner for that naming context. Refresh and try again.";
             return null;

@@ -138,26 +138,26 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 got += read;
             }
 
-            int junk = got;
+            int keep = got;
             // The cut to a line break happens only when more of the file follows; a read that
             // reaches the end keeps its last partial line.
             if (start + got < length && got > 0)
             {
                 int lastBreak = Array.LastIndexOf(buffer, (byte)'\n', got - 1);
                 // A read with no line break at all ends at the last whole UTF-8 character instead.
-                junk = lastBreak >= 0 ? lastBreak + 1 : Utf8Boundary(buffer, got);
+                keep = lastBreak >= 0 ? lastBreak + 1 : Utf8Boundary(buffer, got);
                 // A buffer that is all continuation bytes gives 0, and then the whole read is kept
                 // so the cursor still moves forward.
-                if (junk == 0) junk = got;
+                if (keep == 0) keep = got;
             }
 
-            var lines = Encoding.UTF8.GetString(buffer, 0, junk)
+            var lines = Encoding.UTF8.GetString(buffer, 0, keep)
                                  .Replace("\r\n", "\n").Split('\n').ToList();
             // The trailing break leaves an empty final field; a real empty line mid-window stays.
             if (lines.Count > 0 && lines[lines.Count - 1].Length == 0) lines.RemoveAt(lines.Count - 1);
             // The cursor moves by the bytes decoded, not by the bytes read, so anything after the
             // cut is read again next time.
-            nextCursor = start + junk;
+            nextCursor = start + keep;
             return lines;
         }
 

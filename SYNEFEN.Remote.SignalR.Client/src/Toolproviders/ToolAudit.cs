@@ -154,8 +154,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             if (string.IsNullOrEmpty(toolId)) return null;
             // A request id in the fixed table is recorded without looking at its arguments, and
             // the id itself becomes the action.
-            if (ById.TryGetValue(toolId, out var hub))
-                return new ToolAuditPlan(hub.Tool, toolId, hub.Mode, hub.AsUser);
+            if (ById.TryGetValue(toolId, out var entry))
+                return new ToolAuditPlan(entry.Tool, toolId, entry.Mode, entry.AsUser);
 
             string action = ActionOf(parameters);
             if (string.Equals(toolId, ToolRegistry, StringComparison.Ordinal))

@@ -26,12 +26,12 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     // This is read before DisposeDhcpCredential clears _dhcpCredential. Read
                     // afterwards, it would always be false, and every sign-out would also end the
                     // shared Active Directory sign-in.
-                    bool signedOutAsAd = _dhcpCredential != null;
+                    bool hadDhcpCredential = _dhcpCredential != null;
                     string? failure = DisposeDhcpCredential ();
 
                     // A DHCP console without a sign-in of its own stands on the shared Active Directory
                     // sign-in, so signing out there ends that one instead.
-                    if (!signedOutAsAd && _adCredential != null) {
+                    if (!hadDhcpCredential && _adCredential != null) {
                         // This result takes the place of the DHCP one. The operator is told about
                         // the sign-in that was actually ended.
                         failure = DisposeAdCredential ("signed out in the DHCP console");

@@ -26,13 +26,13 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             }
             if (action == "sign-out")
             {
-                string folded = DisposeWsusCredential();
+                string unrecorded = DisposeWsusCredential();
                 log.Info($"{sessionId}: wsus sign-out");
                 List<AgentToolResultChunk> gone = WsusKeyValue(new()
                 {
                     new("did", "signed-out")
                 });
-                return folded == null ? gone : ChangeLogPolicy.WithUnavailable(gone, folded, "wsus");
+                return unrecorded == null ? gone : ChangeLogPolicy.WithUnavailable(gone, unrecorded, "wsus");
             }
 
             if (WsusWriteActions.Contains(action) && ReadOnlyAccess())

@@ -345,9 +345,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.WsusServer
         /// </summary>
         private List<string> TitlesOf(string method)
         {
-            var featured = Call<object>(_server, method, Type.EmptyTypes);
+            var entries = Call<object>(_server, method, Type.EmptyTypes);
             var titles = new List<string>();
-            foreach (var item in (IEnumerable)featured)
+            foreach (var item in (IEnumerable)entries)
             {
                 var title = Get<string>(item, "Title");
                 if (!string.IsNullOrWhiteSpace(title)) titles.Add(title!);

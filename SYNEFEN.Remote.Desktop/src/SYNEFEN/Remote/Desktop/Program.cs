@@ -115,11 +115,11 @@ class LogUtility
 
         // A relative path, so a log4net.config in the current directory takes precedence over the
         // embedded one.
-        var logFile = new FileInfo(CONFIG_FILE_NAME);
+        var configFile = new FileInfo(CONFIG_FILE_NAME);
 
-        if (logFile.Exists)
+        if (configFile.Exists)
         {
-            XmlConfigurator.Configure(loggerRepo, logFile);
+            XmlConfigurator.Configure(loggerRepo, configFile);
         }
         else
         {
