@@ -25,9 +25,9 @@ internal sealed class ChangeLogOptions
     /// </summary>
     public TimeSpan MutexTimeout { get; set; } = ChangeLogPolicy.MutexTimeout;
 
-    public long FileCap { get; set; } = 20L * 1024 * 1024;
-    public long FolderCap { get; set; } = 200L * 1024 * 1024;
-    public int RetentionMonths { get; set; } = 12;
+    public long FileCap { get; set; } = ChangeLogPolicy.FileCapBytes;
+    public long FolderCap { get; set; } = ChangeLogPolicy.FolderCapBytes;
+    public int RetentionMonths { get; set; } = ChangeLogPolicy.RetentionMonths;
 
     /// <summary>
     /// Replaceable so the clock can be pinned where times matter.

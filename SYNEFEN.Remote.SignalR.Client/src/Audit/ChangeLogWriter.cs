@@ -377,7 +377,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Audit
                         prev = ChangeLogPolicy.HashLine(Encoding.UTF8.GetBytes(pruneLine));
                         seq++;
                         pruneLines.Add(pruneLine);
-                        events.Add((1100,
+                        events.Add((ChangeLogPolicy.EventRotated,
                             ChangeLogPolicy.EventMessage(ChangeLogPolicy.EventHeadline(prunedEntry),
                                 ChangeLogPolicy.ForEventLog(prunedEntry, pruneLine))));
                     }
@@ -396,7 +396,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Audit
                     : "the change log is at " + target.Name;
                 // entry.Seq was stamped by WriteLine above, so this is the sequence of the
                 // caller's line, not the prune line.
-                events.Add((1100, ChangeLogPolicy.AnchorMessage(what, target.Name, entry.Seq, lineHash)));
+                events.Add((ChangeLogPolicy.EventRotated, ChangeLogPolicy.AnchorMessage(what, target.Name, entry.Seq, lineHash)));
             }
             return ChangeLogWriteResult.Written(target.Name, entry.Seq, line);
         }

@@ -270,9 +270,9 @@ public sealed class McpServer
         string frame = Result(id, ToolContent(result));
         int size = MessageBudget.Measure(frame);
         int rounds = 0;
-        // 921600 bytes is the budget; 8 rounds bound the loop when the cut element is not what
+        // HardLimitBytes is the budget; 8 rounds bound the loop when the cut element is not what
         // keeps the frame large.
-        while (size > 921600 && rounds < 8)
+        while (size > MessageBudget.HardLimitBytes && rounds < 8)
         {
             rounds++;
             // cut the LONGEST element — usually the cause (content/full transcript)
@@ -300,7 +300,7 @@ public sealed class McpServer
 
         // Still too large after the rounds: answer with a short error instead, so the request is
         // never left unanswered.
-        return size <= 921600
+        return size <= MessageBudget.HardLimitBytes
             ? frame
             : Result(id, ToolContent(McpToolResult.Fail(MessageBudget.TooLargeMessage(size))));
     }

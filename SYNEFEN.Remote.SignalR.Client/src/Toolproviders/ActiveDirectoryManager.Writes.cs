@@ -94,12 +94,12 @@ public partial class ActiveDirectoryManager
         {
             // Groups allow 256 characters, other accounts 20; when the class cannot be read, the
             // group limit is used.
-            var max = 256;
+            var max = AdNamePolicy.MaxGroupSam;
             try
             {
                 var entry = ReadEntry(dn, "objectClass");
                 if (entry != null && !GetStrings(entry, "objectClass").Contains("group", StringComparer.OrdinalIgnoreCase))
-                    max = 20;
+                    max = AdNamePolicy.MaxUserSam;
             }
             catch (Exception ex)
             {
@@ -134,7 +134,7 @@ public partial class ActiveDirectoryManager
         NewUserDetails details, long addUac, IReadOnlyList<KeyValuePair<string, List<object>>> copied)
     {
         // All checks run before anything is sent, so a refusal leaves the directory untouched.
-        RefuseBadSam("sam", sam, 20);
+        RefuseBadSam("sam", sam, AdNamePolicy.MaxUserSam);
         RefuseTooLong("name", name, "cn");
         RefuseTooLong("givenName", details.GivenName, "givenName");
         RefuseTooLong("surname", details.Surname, "sn");
@@ -231,7 +231,7 @@ public partial class ActiveDirectoryManager
         IReadOnlyList<KeyValuePair<string, List<object>>> extra)
     {
         // Group sAMAccountName allows up to 256 characters.
-        RefuseBadSam("sam", sam, 256);
+        RefuseBadSam("sam", sam, AdNamePolicy.MaxGroupSam);
         RefuseTooLong("name", name, "cn");
         RefuseNameTaken("name", name, parentDn, null);
         RefuseSamTaken("sam", sam, null);
@@ -599,7 +599,7 @@ public partial class ActiveDirectoryManager
                 (member, ex) => member == null
                     ? StepError("add-member", ex, ("dn", newDn))
                     : StepError("add-member", ex, ("dn", newDn), ("member", member)),
-                onStep, 500, 200);
+                onStep, AdCopyPolicy.MemberBatchSize, AdCopyPolicy.MaxFailedMembers);
     }
 
     /// <summary>

@@ -1340,7 +1340,7 @@ public sealed partial class ActiveDirectoryManager : IAdAuditDirectory, IDisposa
             var scope = GroupScope(groupType);
             // The high bit marks a security group; for example -2147483646 gives "(Global,
             // Security)".
-            var kind = (groupType & unchecked((long)0x80000000)) != 0 ? "Security" : "Distribution";
+            var kind = (groupType & AdPrimaryGroup.GroupTypeSecurity) != 0 ? "Security" : "Distribution";
             return $"{groupType} ({scope}, {kind})";
         }
         try

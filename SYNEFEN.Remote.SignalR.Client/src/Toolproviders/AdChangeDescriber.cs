@@ -241,12 +241,12 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             {
                 case "enable":
                     changes.Add(Change("userAccountControl", Attr("userAccountControl"),
-                                       Uac(Attr("userAccountControl"), old => old & ~2L)));
+                                       Uac(Attr("userAccountControl"), old => old & ~AdCopyPolicy.UacAccountDisable)));
                     break;
 
                 case "disable":
                     changes.Add(Change("userAccountControl", Attr("userAccountControl"),
-                                       Uac(Attr("userAccountControl"), old => old | 2L)));
+                                       Uac(Attr("userAccountControl"), old => old | AdCopyPolicy.UacAccountDisable)));
                     break;
 
                 case "unlock":
@@ -305,11 +305,11 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     {
                         // Example: with a password, neverExpires and enabled the recorded value is
                         // 514 | 0x10000 = 66050, then cleared of bit 2 to 66048.
-                        if (neverExpires)            uac |= 0x10000;   // PASSWORD_NEVER_EXPIRES
+                        if (neverExpires)            uac |= AdCopyPolicy.UacDontExpirePassword;
                         // Starts from 514, disabled; clearing bit 2 gives 512. Without a password
                         // the account stays disabled whatever "enabled" says, because it is never
                         // cleared here.
-                        if (Get(p, "enabled") != "false") uac &= ~2L;  // enabled: the bit is cleared
+                        if (Get(p, "enabled") != "false") uac &= ~AdCopyPolicy.UacAccountDisable;  // enabled: the bit is cleared
                     }
                     Add("userAccountControl", null, uac.ToString(CultureInfo.InvariantCulture));
                     if (securityEnabled)
@@ -991,7 +991,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             if (old == null || !long.TryParse(old, NumberStyles.Integer, CultureInfo.InvariantCulture, out long value))
                 return null;
             // Example: a stored 0 with "disable" records 514 (512 | 2), not 2.
-            if (value == 0) value = 512;   // a value of 0 is taken as a normal account
+            if (value == 0) value = AdCopyPolicy.UacNormalAccount;   // a value of 0 is taken as a normal account
             return apply(value).ToString(CultureInfo.InvariantCulture);
         }
 

@@ -1027,7 +1027,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             string outScope = r.Scope ?? (ScopeOf(s.GroupType) is { Length: > 0 } here ? here : ScopeGlobal);
             // The mask is read through a long, so the security bit of groupType tests correctly
             // whether it was stored signed or unsigned.
-            bool security = r.Security ?? (s.GroupType & unchecked((long)0x80000000)) != 0;
+            bool security = r.Security ?? (s.GroupType & AdPrimaryGroup.GroupTypeSecurity) != 0;
             CopyGroupPlan plan = new()
             {
                 SourceDn = s.Dn,
@@ -1253,7 +1253,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 return rows;
             }
             rows.Add(Fact(FactScope, ScopeOf(s.GroupType)));
-            rows.Add(Fact(FactSecurity, Bool((s.GroupType & unchecked((long)0x80000000)) != 0)));
+            rows.Add(Fact(FactSecurity, Bool((s.GroupType & AdPrimaryGroup.GroupTypeSecurity) != 0)));
             if (!string.IsNullOrEmpty(s.Description)) rows.Add(Fact(FactDescription, s.Description!));
             if (!string.IsNullOrEmpty(s.Info)) rows.Add(Fact(FactInfo, s.Info!));
             if (!string.IsNullOrEmpty(s.ManagedBy))

@@ -233,9 +233,9 @@ internal partial class LocalUserManager
         var flags = ReadAccountFlags();
 
         if (enabled)
-            flags &= ~0x0002u; // UF_ACCOUNTDISABLE
+            flags &= ~UF_ACCOUNTDISABLE;
         else
-            flags |= 0x0002u;
+            flags |= UF_ACCOUNTDISABLE;
 
         WriteAccountFlags(flags, enabled ? "enable" : "disable");
         log.Info($"{(enabled ? "Enabled" : "Disabled")} account '{Username}'");
@@ -249,7 +249,7 @@ internal partial class LocalUserManager
         var flags = ReadAccountFlags();
 
         // An account that is not locked returns before any write, so unlocking twice is harmless.
-        if ((flags & 0x0010u) == 0) // UF_LOCKOUT
+        if ((flags & UF_LOCKOUT) == 0)
         {
             log.Info($"Account '{Username}' was not locked, nothing to unlock");
             return;
@@ -257,7 +257,7 @@ internal partial class LocalUserManager
 
         // Only the lockout bit is cleared. The disabled state and the other flags are written back
         // unchanged.
-        WriteAccountFlags(flags & ~0x0010u, "unlock");
+        WriteAccountFlags(flags & ~UF_LOCKOUT, "unlock");
         log.Info($"Unlocked account '{Username}'");
     }
 

@@ -47,7 +47,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 Lines = lines, Pairs = pairs, IsLast = true,
             };
             // Same ceiling as in CapClipboard: 900 KB less 512 bytes for one unchunked reply.
-            int bucket = 900 * 1024 - 512;
+            int bucket = MessageBudget.HardLimitBytes - MessageBudget.RequestSlackBytes;
             if (!chunked)
             {
                 int measured = MessageBudget.Measure(reply);
@@ -59,7 +59,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
 
             // A chunked frame stays under 48 KB less 512 bytes. The bare frame, with pairs but no
             // lines, is measured once and is counted in every frame.
-            int top = 48 * 1024 - 512;
+            int top = MessageBudget.ChunkBudgetBytes - MessageBudget.RequestSlackBytes;
             // The frame's own measured size without any lines.
             int frame = MessageBudget.Measure(new AgentToolResultChunk
                 { ToolId = "file-read", Kind = AgentToolResultKind.PlainText,
@@ -197,7 +197,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
             // trims to the character cap.
             int cut = MessageBudget.SafeCut(text, Math.Min(text.Length, ClipboardMaxChars));
             string kept = cut < text.Length ? text.Substring(0, cut) : text;
-            const int bucket = 900 * 1024 - 512;
+            const int bucket = MessageBudget.HardLimitBytes - MessageBudget.RequestSlackBytes;
             // A text within the character cap can still exceed the byte bucket when its characters
             // encode to several bytes each.
             if (MessageBudget.Measure(kept) > bucket)

@@ -24,7 +24,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
 
         /// <summary>The path's current state: exists, is-folder, and for a file size and SHA-256.
         /// A folder reports its counted items; a path that does not exist reports only that.</summary>
-        internal static PathState Read(string path, long hashCap = 8 * 1024 * 1024, int walkEntries = 10000,
+        internal static PathState Read(string path, long hashCap = ChangeLogPolicy.HashCapBytes, int walkEntries = ChangeLogPolicy.FolderWalkEntries,
                                        TimeSpan? walkTime = default, TimeSpan? hashTime = default)
         {
             var state = new PathState();

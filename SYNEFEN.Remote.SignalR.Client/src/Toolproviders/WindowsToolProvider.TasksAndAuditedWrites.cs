@@ -749,7 +749,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                         }
                         catch (ArgumentException) { /* submitted unvalidated; the op rejects it */ }
                     }
-                    ToolAuditReads.Report(ToolAuditReads.Read(source, BeforeReadContentLimit, 10000));
+                    ToolAuditReads.Report(ToolAuditReads.Read(source, BeforeReadContentLimit, ChangeLogPolicy.FolderWalkEntries));
                     break;
                 }
                 case "file-delete":
@@ -758,7 +758,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                         StringComparison.OrdinalIgnoreCase);
                     ToolAuditScope.Fact("recycle", recycle ? "true" : "false");
                     ToolAuditReads.Report(ToolAuditReads.Read(p.GetValueOrDefault("path"),
-                        BeforeReadContentLimit, 10000));
+                        BeforeReadContentLimit, ChangeLogPolicy.FolderWalkEntries));
                     break;
                 }
                 case "file-write":
@@ -767,7 +767,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     // A directory at the path is recorded as an empty path state rather than read
                     // as a file.
                     ToolAuditReads.Report(!string.IsNullOrWhiteSpace(path) && Directory.Exists(path)
-                        ? new ToolAuditReads.PathState() : ToolAuditReads.Read(path, BeforeReadContentLimit, 10000));
+                        ? new ToolAuditReads.PathState() : ToolAuditReads.Read(path, BeforeReadContentLimit, ChangeLogPolicy.FolderWalkEntries));
                     break;
                 }
             }

@@ -26,8 +26,8 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         return; // It failed — the reason is the fact already on the entry. Do not compound it.
 
       if (plan.Action == "file-write")
-        ToolAuditReads.Report(ToolAuditReads.Read(p.GetValueOrDefault("path"), 8L * 1024 * 1024,
-          10000, null, null), after: true);
+        ToolAuditReads.Report(ToolAuditReads.Read(p.GetValueOrDefault("path"), ChangeLogPolicy.HashCapBytes,
+          ChangeLogPolicy.FolderWalkEntries, null, null), after: true);
       else if (string.Equals(plan.Tool, "registry", StringComparison.Ordinal) && plan.Action == "setvalue")
       {
         var path = p.GetValueOrDefault("path") ?? string.Empty;
@@ -114,7 +114,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
         var ops = RegFile.Parse(RegFile.Decode(bytes));
         state.Import = ops;
 
-        var (changes, note) = ToolChangeDescriber.ImportChanges(bytes, ops, TryOpenRegistryKey, 200);
+        var (changes, note) = ToolChangeDescriber.ImportChanges(bytes, ops, TryOpenRegistryKey, ChangeLogPolicy.ImportDetailOps);
         foreach (var change in changes)
           ToolAuditScope.Change(change);
         if (note != null)

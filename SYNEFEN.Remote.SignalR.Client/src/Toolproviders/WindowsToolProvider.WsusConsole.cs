@@ -63,7 +63,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                             new("updates", WsusView.Count(info.UpdateCount)),
                             new("computers", WsusView.Count(info.ComputerCount)),
                             new("writable", Bool(!ReadOnlyAccess())),
-                            new("maxRows", WsusView.Count(2500))
+                            new("maxRows", WsusView.Count(WsusQueryPolicy.MaxRows))
                         };
                         return WsusKeyValue(status);
                     }
@@ -99,7 +99,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                         List<KeyValuePair<string, string>> counted = new()
                         {
                             new("matching", WsusView.Count(total)),
-                            new("maxRows", WsusView.Count(2500)),
+                            new("maxRows", WsusView.Count(WsusQueryPolicy.MaxRows)),
                             new("fetchable", Bool(WsusQueryPolicy.RefuseFetch(total) == null))
                         };
                         return WsusKeyValue(counted);

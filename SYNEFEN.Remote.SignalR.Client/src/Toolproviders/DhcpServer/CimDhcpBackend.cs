@@ -355,9 +355,9 @@ internal sealed class CimDhcpBackend : IDhcpBackend, IDisposable
             return cls;
         }
         catch (ManagementException ex) when (
-            (int)ex.ErrorCode == unchecked((int)0x8004100E) ||   // InvalidNamespace
-            (int)ex.ErrorCode == unchecked((int)0x80041010) ||   // InvalidClass
-            (int)ex.ErrorCode == unchecked((int)0x80041002))     // NotFound
+            ex.ErrorCode == ManagementStatus.InvalidNamespace ||
+            ex.ErrorCode == ManagementStatus.InvalidClass ||
+            ex.ErrorCode == ManagementStatus.NotFound)
         {
             throw new DhcpUnavailableException("The DHCP Server role is not installed on this host.", ex);
         }

@@ -486,7 +486,7 @@ internal sealed partial class DhcpsapiBackend : IDhcpBackend, IDisposable
             uint rc = Run(() => DhcpsapiInterop.DhcpRemoveSubnetElementV5(_server, subnet, ref element, DhcpsapiInterop.DhcpForceFlag.FullForce));
             // 20018 (not a reservation) is not raised as an error; the re-listing below decides
             // the result.
-            if (rc is not DhcpsapiInterop.ERROR_SUCCESS and not 20018)
+            if (rc is not DhcpsapiInterop.ERROR_SUCCESS and not DhcpsapiInterop.ERROR_DHCP_NOT_RESERVED_CLIENT)
                 throw Fail($"remove the reservation for {ipAddress}", rc);
         }
         finally
@@ -511,7 +511,7 @@ internal sealed partial class DhcpsapiBackend : IDhcpBackend, IDisposable
         finally { Marshal.FreeHGlobal(search); }
 
         // A lease that has already lapsed is gone all the same.
-        if (rc is not DhcpsapiInterop.ERROR_SUCCESS and not 20013 and not 20019)
+        if (rc is not DhcpsapiInterop.ERROR_SUCCESS and not DhcpsapiInterop.ERROR_DHCP_JET_ERROR and not DhcpsapiInterop.ERROR_DHCP_RESERVED_CLIENT)
             throw Fail($"release the lease on {ipAddress}", rc);
         // The result is true only when the address is no longer in the scope's lease list.
         return !ListLeases(scopeId).Any(l => string.Equals(l.IPAddress, ipAddress, StringComparison.OrdinalIgnoreCase));
@@ -592,11 +592,11 @@ internal sealed partial class DhcpsapiBackend : IDhcpBackend, IDisposable
     internal static string Describe(uint rc) => rc switch
     {
         DhcpsapiInterop.ERROR_SUCCESS => "no error",
-        20005 => "that scope is not on this server (20005).",
-        20013 => "the server's database has no such record, or could not read it (20013).",
-        20007 => "the server will not remove that element - an address of it is leased out (20007).",
-        20018 => "that address is not a reservation (20018).",
-        20019 => "that address is a reservation, so its lease cannot be released (20019).",
+        DhcpsapiInterop.ERROR_DHCP_SUBNET_NOT_PRESENT => "that scope is not on this server (20005).",
+        DhcpsapiInterop.ERROR_DHCP_JET_ERROR => "the server's database has no such record, or could not read it (20013).",
+        DhcpsapiInterop.ERROR_DHCP_ELEMENT_CANT_REMOVE => "the server will not remove that element - an address of it is leased out (20007).",
+        DhcpsapiInterop.ERROR_DHCP_NOT_RESERVED_CLIENT => "that address is not a reservation (20018).",
+        DhcpsapiInterop.ERROR_DHCP_RESERVED_CLIENT => "that address is a reservation, so its lease cannot be released (20019).",
         _ => $"{new Win32Exception((int)rc).Message} ({rc})",
     };
 }
