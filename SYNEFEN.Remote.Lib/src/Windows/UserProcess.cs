@@ -40,10 +40,8 @@ public static class UserProcess
         {
             // The child gets the read end of its stdin pipe, and we keep the write end. Only the
             // child's end is marked inheritable.
-            CreateChildPipe(childReads: true, out var childInput, out stdInWrite);
-            stdInRead = childInput;
-            CreateChildPipe(childReads: false, out stdOutRead, out var childOutput);
-            stdOutWrite = childOutput;
+            CreateChildPipe(childReads: true, out stdInRead, out stdInWrite);
+            CreateChildPipe(childReads: false, out stdOutRead, out stdOutWrite);
 
             // The stdio handles are the only ones inherited.
             inherited = Marshal.AllocHGlobal(2 * IntPtr.Size);

@@ -183,7 +183,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                 var after = ad.ReadAfter(group, AdChangeDescriber.BaseAttributes);
                 var written = append(AdChangeDescriber.MembershipAdded(begin, action, p, group, after));
                 // Keeps the first failure reason and ignores later ones.
-                unrecorded ??= written.Ok ? (string?)null : written.Reason;
+                unrecorded ??= written.Ok ? null : written.Reason;
             }
 
             return unrecorded;

@@ -261,7 +261,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     bool on = Get(p, "value") != "false";
                     string existing = Attr("userAccountControl");
                     changes.Add(Change("userAccountControl", existing,
-                        !bit.HasValue ? (string)null : Uac(existing,
+                        !bit.HasValue ? null : Uac(existing,
                             old => on ? old | (long)bit.Value : old & ~(long)bit.Value)));
                     break;
                 }
@@ -394,7 +394,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
 
                 case "set-protected":
                     Add(DescriptorAttribute,
-                        State("protected", snap == null ? (bool?)null : snap.Protected),
+                        State("protected", snap == null ? null : snap.Protected),
                         State("protected", Get(p, "value") != "false"));
                     break;
 
@@ -420,9 +420,9 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     string scope = (Get(p, "scope") ?? string.Empty).ToLowerInvariant();
                     // The scope is compared lower-cased, so "Universal" and "UNIVERSAL" both
                     // match; anything else, including a missing scope, counts as global (2).
-                    int groupType = scope == "universal" ? unchecked((int)0x00000008)
-                                    : scope == "domainlocal" ? unchecked((int)0x00000004)
-                                    : unchecked((int)0x00000002);
+                    int groupType = scope == "universal" ? 0x00000008
+                                    : scope == "domainlocal" ? 0x00000004
+                                    : 0x00000002;
                     // Security is on unless "false" is given exactly. The top bit makes the value
                     // negative as an int: a universal security group records -2147483640.
                     if (Get(p, "security") != "false") groupType |= unchecked((int)0x80000000);

@@ -15,8 +15,6 @@ using SYNEFEN.Remote.Lib.FileSharing;
 using SYNEFEN.Remote.Lib.Windows;
 using SYNEFEN.Remote.SignalR.Client;
 using System.Diagnostics;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
@@ -689,7 +687,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders
                     {
                         // An account name is preferred. When translation fails, the session
                         // username is used instead.
-                        var account = ((NTAccount)sid.Translate(typeof(NTAccount))).Value;
+                        var account = sid.Translate(typeof(NTAccount)).Value;
                         if (!string.IsNullOrWhiteSpace(account))
                         {
                             return account;

@@ -95,7 +95,7 @@ namespace SYNEFEN.Remote.SignalR.Client.Toolproviders.WsusServer
             if (count <= MaxApprovals)
                 return null;
 
-            int seconds = (int)Math.Ceiling(12d);
+            int seconds = 12;
             return $"{count} updates were selected, and this tool approves at most {MaxApprovals} in " +
                    $"one go - about {seconds} seconds, with no way to stop it once it starts. " +
                    "Select fewer, or set up an automatic approval rule in the WSUS console for a whole classification.";
