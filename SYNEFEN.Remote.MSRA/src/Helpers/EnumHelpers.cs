@@ -6,7 +6,7 @@ using AvaloniaLib::SYNEFEN.Remote.Avalonia.Lib.ValueConverters;
 namespace SYNEFEN.Remote.MSRA.Helpers;
 
 /// <summary>
-/// The MSRA screens' description lookup: it answers through 005's EnumDescriptionConverter.
+/// The MSRA screens' description lookup: it answers through SYNEFEN.Remote.Avalonia.Lib's EnumDescriptionConverter.
 /// </summary>
 public static class EnumHelpers
 {
