@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using log4net;
 using SYNEFEN.Remote.Lib.Chat;
 using SYNEFEN.Remote.Lib.DataClasses;
+using SYNEFEN.Remote.Lib.Windows;
 
 namespace SYNEFEN.Remote.SignalR.Client.Chat;
 
@@ -115,9 +116,12 @@ public sealed class ChatBridge : IDisposable
 
     private NamedPipeServerStream CreateServer()
     {
-        // Authenticated users may read and write; SYSTEM keeps full control.
+        // Only the chat window's user may read and write: the console user when the agent runs as
+        // SYSTEM (the window is started in that session), else the agent's own user; with no one
+        // at the console the rule throws and the loop retries. SYSTEM keeps full control.
+        using WindowsIdentity self = WindowsIdentity.GetCurrent();
         PipeSecurity security = new PipeSecurity();
-        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+        security.AddAccessRule(new PipeAccessRule(self.IsSystem ? ImpersonationHelper.ResolveSessionUserSid(null) : self.User,
             PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
